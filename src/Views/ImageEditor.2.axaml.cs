@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace CyneNia.Views;
+
+public partial class ImageEditor : UserControl
+{
+}
