@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using CyneNia.Core;
-using CyneNia.Models;
 
 namespace CyneNia.Core;
 

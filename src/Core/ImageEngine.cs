@@ -118,7 +118,7 @@ public static class ImageEngine
             // Orientation runs after decoding, so maxWidth is compared against the unrotated
             // width; a 90° EXIF rotation can leave the result taller than expected before
             // Downscale.
-            buf = PixelTransforms.Orient(buf, origin);
+            buf = PixelTransforms.Orient(buf, origin, 0);
             return Downscale(buf, maxWidth);
         }
         finally { bmp?.Dispose(); }

@@ -48,7 +48,7 @@ public sealed class CollageCanvas : Control
     public void Refresh() => InvalidateVisual();
 
     IBrush Res(string key, IBrush fallback)
-        => TryFindResource(key, ActualThemeVariant, out var o) && o is IBrush b ? b : fallback;
+        => this.TryFindResource(key, ActualThemeVariant, out var o) && o is IBrush b ? b : fallback;
 
     /// <summary>How the whole sheet is fitted and centred into the control, leaving a 24-pixel margin on each side.</summary>
     void Layout()

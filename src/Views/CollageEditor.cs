@@ -16,19 +16,6 @@ using CyneNia.Core;
 
 namespace CyneNia.Views;
 
-/// <summary>Item da ordem das imagens na colagem (controle mestre-detalhe simples).</summary>
-public class CollageEntry
-{
-    public int Number { get; set; }
-    public string Name { get; set; }
-    public Bitmap Thumb { get; set; }       // miniatura (ordem)
-    public Bitmap Preview { get; set; }     // preview da mesa (já com ajuste fino)
-    public int Width { get; set; }          // exibido (após ajuste de orientação)
-    public int Height { get; set; }
-    public SourceRef Source { get; set; }   // origem para o render final em resolução total
-    internal QueueItem Item { get; set; }   // item da fila de origem
-}
-
 /// <summary>
 /// Área de montagem de colagem (VERTICAL/HORIZONTAL/GRID) dentro do processador rápido.
 /// Mantém a ordem das imagens, os redimensionamentos, o preenchimento e a cor de fundo, e mostra o

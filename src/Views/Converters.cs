@@ -2,6 +2,7 @@ namespace CyneNia.Views;
 
 using System;
 using System.Globalization;
+using Avalonia;
 using System.Linq;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -80,4 +81,23 @@ public sealed class Numeric
             tb.GotFocus += (_, _) => tb.SelectAll();
         });
     }
+}
+
+/// <summary>Enum ↔ bool para RadioButtons: marcado quando "value" é o nome em "parameter"; marcar grava esse valor.</summary>
+public sealed class EnumToBoolConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value != null && string.Equals(value.ToString(), parameter as string, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Only a check writes back; unchecking leaves the value to the radio that becomes checked.</summary>
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is true && parameter is string name && Enum.TryParse(Nullable.GetUnderlyingType(targetType) ?? targetType, name, true, out var e)
+            ? e : BindingOperations.DoNothing;
+}
+
+/// <summary>bool → !bool, nos dois sentidos.</summary>
+public sealed class InvertBoolConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
 }

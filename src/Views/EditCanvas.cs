@@ -10,7 +10,9 @@ using CyneNia.Core;
 
 namespace CyneNia.Views
 {
-    public enum EditTool { None, Crop, Cuts }
+    // View: the enhance tab only shows the image (no crop or cut editing, as None).
+    public enum EditTool { None, Crop, Cuts, View = None }
+    public enum CutKind { Vertical, Horizontal }
 
     // 编辑画布：显示原图（等比适配），叠加裁剪多边形（白色四角定位点 + 强调色变换把手）
     // 或切图线（强调色纵横线 + 块序号）。
@@ -99,7 +101,7 @@ namespace CyneNia.Views
         /// <summary>
         /// The theme's Accent brush is used when present. Otherwise the fallback is dark orange.
         /// </summary>
-        IBrush Accent => TryFindResource("Accent", ActualThemeVariant, out var c) && c is IBrush b ? b : Brushes.DarkOrange;
+        IBrush Accent => this.TryFindResource("Accent", ActualThemeVariant, out var c) && c is IBrush b ? b : Brushes.DarkOrange;
 
         // —— 坐标换算（归一化 0..1 ↔ 屏幕）——
         Rect _r;   // 图片在控件里的屏幕矩形（等比适配）

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CyneNia.Core;
@@ -53,8 +54,10 @@ public partial class ImageEditor : UserControl
         EdCanvas.ZoomChanged += (_, _) => UpdateZoomUi();
         SizeChanged += (_, _) => ApplyResponsive();
 
+        // A radio group raises the new tab's change before it clears the old tab, so the old
+        // tab's uncheck is the moment both states are settled.
         foreach (var tab in new[] { TabCrop, TabCuts, TabEnhance })
-            tab.IsCheckedChanged += (s, _) => { if (_ready && !_loadingUi && ((RadioButton)s!).IsChecked == true) ApplyTab(); };
+            tab.IsCheckedChanged += (s, _) => { if (_ready && !_loadingUi && ((RadioButton)s!).IsChecked != true) ApplyTab(); };
 
         ShowBefore.IsCheckedChanged += (_, _) => { if (_ready) ScheduleEnhance(); };
         ClickVertical.IsCheckedChanged += (_, _) => { if (_ready && ClickVertical.IsChecked == true) EdCanvas.ClickKind = CutKind.Vertical; };
@@ -118,7 +121,7 @@ public partial class ImageEditor : UserControl
         _loadingUi = true;
         switch (tool)
         {
-            case EditTool.Enhance: TabEnhance.IsChecked = true; break;
+            case EditTool.View: TabEnhance.IsChecked = true; break;
             case EditTool.Cuts: TabCuts.IsChecked = true; break;
             default: TabCrop.IsChecked = true; break;
         }
@@ -340,7 +343,7 @@ public partial class ImageEditor : UserControl
         CropChanged();
         MainWindow.Notify(spec.IsFullImage ? "Não encontrei a borda da página — ajuste manualmente."
             : spec.IsAxisRect ? "Página detectada." : "Página detectada com correção de perspectiva.",
-            spec.IsFullImage ? DialogKind.Warn : DialogKind.Success);
+            spec.IsFullImage ? DialogKind.Warning : DialogKind.Success);
     }
 
     private void OnCropReset(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -238,7 +238,7 @@ public partial class ImageEditor : UserControl
             EnhanceEnabled = ChkEnhance.IsChecked == true,
             Enhance = ReadEnhanceUi(),
             Scope = ScopeAll.IsChecked == true ? EnhanceScope.All
-                  : ScopeSelected.IsChecked == true ? EnhanceScope.SelectedCells
+                  : ScopeSelected.IsChecked == true ? EnhanceScope.Selected
                   : EnhanceScope.ThisImage,
             Next = next
         };
@@ -313,4 +313,23 @@ public partial class ImageEditor : UserControl
         if (e.Key == Key.Escape) { OnCancel(null, null!); e.Handled = true; return; }
         if (e.Key == Key.Enter && ctrl) { OnApply(null, null!); e.Handled = true; }
     }
+}
+
+/// <summary>Which queue items the "texto nítido" choice goes to (None: no scope given, as in a reset).</summary>
+public enum EnhanceScope { None, ThisImage, Selected, All }
+
+/// <summary>What the editor hands to the page when it applies (or resets) an item.</summary>
+public sealed class EditResult
+{
+    public CropSpec Crop { get; set; } = CropSpec.Full();
+    public List<double> VCuts { get; set; } = new();
+    public List<double> HCuts { get; set; } = new();
+    public bool RightToLeft { get; set; }
+    public bool EnhanceEnabled { get; set; }
+    public EnhanceOptions Enhance { get; set; } = new();
+    public EnhanceScope Scope { get; set; }
+    /// <summary>"Aplicar e próxima": the page answers with the next item.</summary>
+    public bool Next { get; set; }
+    /// <summary>"Restaurar original": drop every edit of the item.</summary>
+    public bool Reset { get; set; }
 }

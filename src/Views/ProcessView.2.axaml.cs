@@ -296,11 +296,6 @@ public partial class ProcessView : UserControl
         if ((sender as Control)?.Tag is QueueItem it) Rotate(new[] { it }, 90);
     }
 
-    private void OnRemoveItem(object? sender, RoutedEventArgs e)
-    {
-        if ((sender as Control)?.Tag is QueueItem it) Remove(new[] { it });
-    }
-
     private void OnRemoveSelected(object? sender, RoutedEventArgs e) => Remove(Selected());
 
     private void Remove(IList<QueueItem> items)

@@ -11,54 +11,23 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using CyneNia.Services;
-using AWin = Avalonia.Controls.Window;
-using AMsgBox = CyneNia.Views.MessageBox;
 
 namespace CyneNia.Views;
 
 /// <summary>Tela "Processar": grade par/ímpar + ações por item (rotacionar 90°, remover) + gerar.</summary>
 public partial class ProcessView : UserControl
 {
-    /// <summary>
-    /// Runs on every DataContext change, so tiles are reloaded each time a view model is assigned.
-    /// </summary>
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        (DataContext as MainViewModel)?.ProcessLoadTiles();
-        // The template and source are set only once, on the first call. A later view model leaves
-        // ItemsSource pointing at the first model's ProcItems.
-        if (Items.ItemsSource == null)
-        {
-            // Tiles are built in code, and recycling lets containers be reused, so per-item data
-            // must come only from bindings and never from values captured here.
-            Items.ItemTemplate ??= new FuncDataTemplate<object>((_, _) => BuildTile(), supportsRecycling: true);
-            if (DataContext is MainViewModel vm)
-                Items.ItemsSource = vm.Proc.ProcItems;
-        }
-    }
-
     private async void OnRemoveItem(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is not MainViewModel vm) return;
-        // Tag is bound to the whole item, so the button reaches its ProcItem without looking up
+        // Tag is bound to the whole item, so the button reaches its QueueItem without looking up
         // the index. Any other sender or Tag does nothing.
-        if (sender is Button b && b.Tag is ProcItem it)
+        if (sender is Button b && b.Tag is QueueItem it)
         {
             // Removal happens only when the user confirms. If the window is closed or cancelled,
             // the list is left unchanged.
-            bool ok = await AMsgBox.Ask(TopLevel.GetTopLevel(this) as AWin, "Remover", $"Remover \"{it.Name}\" da lista?", "Remover");
-            if (ok) vm.Proc.RemoveItem(it);
+            bool ok = await Dialog.Confirm("Remover", $"Remover \"{it.Name}\" da lista?", "Remover", "Cancelar");
+            if (ok) Remove(new[] { it });
         }
-    }
-
-    private void OnRotateItem(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm) return;
-        // The cast assumes the sender is always a Button, which holds because only the rotate
-        // button subscribes to this handler.
-        if (((Button)sender!).Tag is ProcItem it) vm.Proc.RotateItem(it);
     }
 
     /// <summary>

@@ -54,11 +54,11 @@ public partial class ProcessView
         }
         _revertingSelection = false;
 
-        if (_layout != ProcessLayout.Off)
+        if (_layout != LayoutMode.Wide)
             SwPreview.IsChecked = true;
 
         Editor.Open(it, tool, Options.AutoOrient, Options.PdfImportDpi,
-            markedForEnhance: _selectedAtOpen.Count, queueLength: _items.Count);
+            selectedCount: _selectedAtOpen.Count, totalCount: _items.Count);
         ApplyLayout();
     }
 

@@ -83,7 +83,7 @@ public partial class ProcessView
             // The cache is cleared first so that, if loading throws, a stale bitmap is not kept
             // under the old key.
             _cacheBitmap = null;
-            _cacheBitmap = ImageEngine.LoadEdited(src, o.AutoOrient, o.PdfImportDpi, decorative: true);
+            _cacheBitmap = ImageEngine.LoadEdited(src, o.AutoOrient, o.PdfImportDpi, withEnhance: true);
             _cacheKey = key;
         }
         var loaded = _cacheBitmap.Value;
@@ -100,11 +100,11 @@ public partial class ProcessView
 
         // The processed image is encoded with the real output settings, so the size shown and any
         // quality lowering match the saved file.
-        var result = ImageEngine.Process(src, o, index, decorateFrom: loaded);
+        var result = ImageEngine.Process(src, o, index, preloaded: loaded);
         var bytes = ImageEngine.EncodeFinal(result, o.Format, o.Quality, o.MaxFileKB, out var usedQ);
 
         // What you see is what gets saved — JPEG artifacts included
-        var display = ImageEngine.DecodeBytes(bytes, 1800, keepTransparency: false, maxSourceMegapixels: 0);
+        var display = ImageEngine.DecodeBytes(bytes, 1800, autoOrient: false, frame: 0);
 
         var format = o.Format switch
         {
@@ -165,6 +165,8 @@ public partial class ProcessView
 
         ApplyLayout();
         SchedulePreview();
+        // The queue that held the focus is hidden now; the keys (←/→, Esc) must still reach this view.
+        if (on) BtnPreviewExpand.Focus();
 
         if (on && QueueList.SelectedItem == null && _items.Count > 0)
             QueueList.SelectedIndex = 0;

@@ -3,13 +3,12 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using Avalonia.Media;
-using CyneNia.Central;
 using CyneNia.Core;
-using CyneNia.Localization;
 using Avalonia.Threading;
 using Buf = CyneNia.Core.Buf;
 
@@ -31,6 +30,17 @@ public partial class ProcessView : UserControl
     private bool _maximizedByExpand;
 
     private const string InternalDragFormat = "x-evvotro-imagestudio-queue";
+
+    public static readonly StyledProperty<double> TileSizeProperty =
+        AvaloniaProperty.Register<ProcessView, double>(nameof(TileSize), 140);
+
+    /// <summary>Options whose change alters only the file names or the batch extras, not the pixels.</summary>
+    private static readonly HashSet<string> NoPreviewProps =
+    [
+        nameof(CyneNia.Core.ProcessOptions.NamePattern), nameof(CyneNia.Core.ProcessOptions.CreatePdf),
+        nameof(CyneNia.Core.ProcessOptions.PdfName), nameof(CyneNia.Core.ProcessOptions.CreateZip),
+        nameof(CyneNia.Core.ProcessOptions.OpenFolderWhenDone)
+    ];
 
     public double TileSize
     {
@@ -63,6 +73,9 @@ public partial class ProcessView : UserControl
         InitializeComponent();
 
         QueueList.ItemsSource = _items;
+        // Tiles are built in code (BuildTile) and flow in a wrapping panel.
+        QueueList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTile(), supportsRecycling: true);
+        QueueList.ItemsPanel = WrapItemsPanel;
         _items.CollectionChanged += (_, _) => UpdateState();
 
         // The timer is one-shot: stopping it before awaiting prevents another tick from starting a

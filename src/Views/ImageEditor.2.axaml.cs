@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace CyneNia.Views;
-
-public partial class ImageEditor : UserControl
-{
-}

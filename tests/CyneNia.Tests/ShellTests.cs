@@ -1,0 +1,111 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Styling;
+using Avalonia.VisualTree;
+using CyneNia.Core;
+using CyneNia.Views;
+using Xunit;
+
+namespace CyneNia.Tests;
+
+/// <summary>The program's shell: the main window, the theme, the settings file, one instance.</summary>
+public class ShellTests
+{
+    internal static MainWindow OpenMainWindow()
+    {
+        var w = new MainWindow(Array.Empty<string>());
+        w.Show();
+        return w;
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_opens_on_the_image_page_and_switches_to_the_pdf_page()
+    {
+        var w = OpenMainWindow();
+        var process = w.FindControl<ProcessView>("ProcessPage")!;
+        var pdf = w.FindControl<PdfView>("PdfPage")!;
+        Assert.StartsWith("EvvoTro ImageStudio " + App.Version, w.Title);
+        Assert.True(process.IsVisible);
+        Assert.False(pdf.IsVisible);
+
+        w.FindControl<RadioButton>("NavPdf")!.IsChecked = true;
+        Assert.False(process.IsVisible);
+        Assert.True(pdf.IsVisible);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Theme_button_switches_the_theme_shows_the_other_icon_and_is_kept()
+    {
+        var w = OpenMainWindow();
+        var icon = w.FindControl<Ic>("ThemeIcon")!;
+        var button = icon.FindAncestorOfType<Button>()!;
+        var before = App.Settings.Theme;
+
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var after = App.Settings.Theme;
+        Assert.NotEqual(before, after);
+        Assert.Equal(after == AppTheme.Light ? ThemeVariant.Light : ThemeVariant.Dark, App.Current!.RequestedThemeVariant);
+        Assert.Equal(after == AppTheme.Dark ? "sun" : "moon", icon.Kind);
+        Assert.Equal(after, AppSettings.Load().Theme);
+
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(before, App.Settings.Theme);
+        w.Close();
+    }
+
+    [Fact]
+    public void Settings_come_back_after_a_restart_and_a_broken_file_gives_defaults()
+    {
+        var file = Path.Combine(AppSettings.DataDir, "settings.json");
+        var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            var s = new AppSettings { WindowWidth = 1000, WindowMaximized = true, Theme = AppTheme.Light };
+            s.Process.Width = 800;
+            s.Process.Format = OutputFormat.Png;
+            s.Pdf.PageRange = "2-3";
+            s.Collage.Layout = CollageLayout.Grid;
+            s.Save();
+
+            var back = AppSettings.Load();
+            Assert.Equal(1000, back.WindowWidth);
+            Assert.True(back.WindowMaximized);
+            Assert.Equal(AppTheme.Light, back.Theme);
+            Assert.Equal(800, back.Process.Width);
+            Assert.Equal(OutputFormat.Png, back.Process.Format);
+            Assert.Equal("2-3", back.Pdf.PageRange);
+            Assert.Equal(CollageLayout.Grid, back.Collage.Layout);
+
+            File.WriteAllText(file, "{ not json");
+            var broken = AppSettings.Load();
+            Assert.Equal(AppTheme.Dark, broken.Theme);
+            Assert.Equal(new ProcessOptions().Width, broken.Process.Width);
+        }
+        finally
+        {
+            if (kept != null) File.WriteAllText(file, kept); else File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task A_second_instance_hands_its_files_to_the_first_and_none_answers_once_it_is_gone()
+    {
+        var first = new SingleInstance();
+        Assert.True(first.IsFirst);
+        var got = new TaskCompletionSource<string[]>();
+        first.Listen(a => got.TrySetResult(a));
+
+        using (var second = new SingleInstance())
+        {
+            Assert.False(second.IsFirst);
+            Assert.True(SingleInstance.SendToFirst(new[] { "/tmp/a.jpg", "/tmp/b.jpg" }));
+            Assert.Equal(new[] { "/tmp/a.jpg", "/tmp/b.jpg" }, await got.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        first.Dispose();
+        await Task.Delay(200);
+        Assert.False(SingleInstance.SendToFirst(new[] { "--activate" }));
+    }
+}
