@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CyneNia.Core;
 using CyneNia.Views;
@@ -52,6 +53,21 @@ public class ShellTests
 
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(before, App.Settings.Theme);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void An_error_inside_the_window_shows_a_toast_naming_the_log_folder_and_is_logged()
+    {
+        var w = OpenMainWindow();
+        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("falha de teste"));
+        Dispatcher.UIThread.RunJobs();
+
+        var logs = Path.Combine(AppSettings.DataDir, "logs");
+        Assert.True(w.FindControl<Border>("Toast")!.IsVisible);
+        Assert.Contains("falha de teste", w.FindControl<TextBlock>("ToastText")!.Text);
+        Assert.Contains(logs, w.FindControl<TextBlock>("ToastText")!.Text);
+        Assert.Contains(Directory.GetFiles(logs), f => File.ReadAllText(f).Contains("falha de teste"));
         w.Close();
     }
 
