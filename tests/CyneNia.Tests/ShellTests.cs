@@ -71,6 +71,37 @@ public class ShellTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Closing_while_a_batch_runs_asks_first_and_Continuar_keeps_it_open()
+    {
+        var w = OpenMainWindow();
+        var page = w.FindControl<ProcessView>("ProcessPage")!;
+        var image = Path.Combine(TestApp.Root, "fechar.png");
+        using (var bmp = new SkiaSharp.SKBitmap(64, 48)) File.WriteAllBytes(image, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        App.Settings.OutputRoot = Path.Combine(TestApp.Root, "saida-fechar");
+        App.Settings.Process.OpenFolderWhenDone = false;
+        page.AddPaths(new[] { image });
+        var list = page.FindControl<ListBox>("QueueList")!;
+        for (int i = 0; i < 500 && list.ItemCount == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+
+        // The batch's end reaches the window through the dispatcher, so it is still running here.
+        page.FindControl<Button>("BtnProcess")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(w.IsBusy);
+        bool closed = false;
+        w.Closed += (_, _) => closed = true;
+        w.Close();
+        Assert.True(w.FindControl<Grid>("DialogLayer")!.IsVisible);
+        Assert.Contains("Deseja realmente sair?", w.FindControl<TextBlock>("DlgMessage")!.Text);
+
+        w.FindControl<Button>("DlgCancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(closed);
+        Assert.True(w.IsVisible);
+        for (int i = 0; i < 500 && w.IsBusy; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        w.Close();
+        Assert.True(closed);
+    }
+
     [Fact]
     public void Settings_come_back_after_a_restart_and_a_broken_file_gives_defaults()
     {
