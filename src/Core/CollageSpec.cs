@@ -184,7 +184,9 @@ public sealed class CollageSpec
         double sum = origR + origNext;
         // Only the two neighbours share the change, and their sum is kept, so the fractions in the
         // row still add up to the same total; each side stays at least MinFraction.
-        double a = Math.Clamp(origR + delta, MinFraction, sum - MinFraction);
+        // Two slots already thinner than 2 × MinFraction together (many rows) split what they have.
+        double min = Math.Min(MinFraction, sum / 2);
+        double a = Math.Clamp(origR + delta, min, sum - min);
         Rows[r].Height = a;
         Rows[r + 1].Height = sum - a;
     }
@@ -192,7 +194,8 @@ public sealed class CollageSpec
     {
         var row = Rows[r];
         double sum = origC + origNext;
-        double a = Math.Clamp(origC + delta, MinFraction, sum - MinFraction);
+        double min = Math.Min(MinFraction, sum / 2);
+        double a = Math.Clamp(origC + delta, min, sum - min);
         row.Widths[c] = a;
         row.Widths[c + 1] = sum - a;
     }

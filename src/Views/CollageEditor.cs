@@ -46,8 +46,10 @@ public partial class CollageEditor : UserControl
         ColCanvas.Changed += (_, _) => { _dirty = true; UpdateInfo(); };
         SizeChanged += (_, _) => ApplyResponsive();
 
+        // The radio that gets checked reports it before its group unchecks the previous one, so the
+        // layout is read once the group has settled.
         foreach (var r in new[] { LayVertical, LayHorizontal, LayGrid })
-            r.IsCheckedChanged += (s, _) => { if (!_loadingUi && ((RadioButton)s).IsChecked == true) OnLayoutChanged(); };
+            r.IsCheckedChanged += (s, _) => { if (!_loadingUi && ((RadioButton)s).IsChecked == true) Dispatcher.UIThread.Post(OnLayoutChanged); };
         ColumnsBox.TextChanged += (_, _) => { if (!_loadingUi && LayGrid.IsChecked == true) OnLayoutChanged(); };
         ChkFill.IsCheckedChanged += (_, _) => OnFillChanged();
         GapBox.TextChanged += (_, _) => OnSpacingChanged();
@@ -65,7 +67,9 @@ public partial class CollageEditor : UserControl
         // A tunnel handler sees Escape and Ctrl+Enter before child controls such as text boxes can
         // handle them.
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
-        _ready = true;
+        // TextChanged arrives later through the dispatcher: the boxes' markup defaults must not
+        // overwrite the saved choices, so the handlers start after those queued events.
+        Dispatcher.UIThread.Post(() => _ready = true, DispatcherPriority.Background);
     }
 
     // -------- carregamento / abertura --------
