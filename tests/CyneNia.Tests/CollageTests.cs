@@ -16,21 +16,6 @@ public class CollageTests
 {
     // ---------- helpers ----------
 
-    static async Task WaitFor(Func<bool> cond, int ms = 30000)
-    {
-        var t0 = Environment.TickCount64;
-        while (!cond())
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (Environment.TickCount64 - t0 > ms) throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
-    static T Find<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
-
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     static readonly (byte R, byte G, byte B) Red = (200, 40, 40), Green = (40, 160, 40), Blue = (40, 40, 200);
 
     static string Photo(string dir, string name, int w, int h, (byte R, byte G, byte B) c)

@@ -18,17 +18,6 @@ public class EditorTests
 {
     // ---------- helpers ----------
 
-    static async Task WaitFor(Func<bool> cond, int ms = 20000)
-    {
-        var t0 = Environment.TickCount64;
-        while (!cond())
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (Environment.TickCount64 - t0 > ms) throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
     static readonly (double X, double Y)[] Sheet = { (300, 120), (930, 200), (860, 800), (230, 720) };
 
     static bool InQuad((double X, double Y)[] q, double x, double y)
@@ -72,8 +61,6 @@ public class EditorTests
         for (int y = 0; y < b.H; y++) for (int x = 0; x < b.W; x++) if (where(x, y)) { s += b.Px[(y * b.W + x) * 4]; n++; }
         return s / n;
     }
-
-    static T Find<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
 
     static Button ButtonWith(Control root, string text) => root.GetLogicalDescendants().OfType<Button>()
         .First(b => b.Content is string s ? s == text : b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));

@@ -22,19 +22,6 @@ public class PdfTests
 {
     // ---------- helpers ----------
 
-    static async Task WaitFor(Func<bool> cond, int ms = 20000)
-    {
-        var t0 = Environment.TickCount64;
-        while (!cond())
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (Environment.TickCount64 - t0 > ms) throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
-    static T Find<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     static string NewDir(string name) => Directory.CreateDirectory(Path.Combine(TestApp.Root, "pdf", name)).FullName;
 
     /// <summary>A PDF written by the program's own PdfWriter: A4 pages (248×351 px at 30 dpi), page n a

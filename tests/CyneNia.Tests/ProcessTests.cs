@@ -17,12 +17,6 @@ public class ProcessTests
 {
     // ---------- helpers ----------
 
-    static async Task WaitFor(Func<bool> cond)
-    {
-        for (var t0 = Environment.TickCount64; !cond(); await Task.Delay(20))
-            if (Environment.TickCount64 - t0 > 60000) throw new TimeoutException(); else Dispatcher.UIThread.RunJobs();
-    }
-
     static readonly SKColor White = new(255, 255, 255), Black = new(0, 0, 0), Red = new(200, 30, 30),
         Blue = new(30, 30, 200), Green = new(30, 160, 30), Yellow = new(220, 200, 40);
 

@@ -44,14 +44,14 @@ public class ShellTests
         var button = icon.FindAncestorOfType<Button>()!;
         var before = App.Settings.Theme;
 
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(button);
         var after = App.Settings.Theme;
         Assert.NotEqual(before, after);
         Assert.Equal(after == AppTheme.Light ? ThemeVariant.Light : ThemeVariant.Dark, App.Current!.RequestedThemeVariant);
         Assert.Equal(after == AppTheme.Dark ? "sun" : "moon", icon.Kind);
         Assert.Equal(after, AppSettings.Load().Theme);
 
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(button);
         Assert.Equal(before, App.Settings.Theme);
         w.Close();
     }
@@ -82,10 +82,10 @@ public class ShellTests
         App.Settings.Process.OpenFolderWhenDone = false;
         page.AddPaths(new[] { image });
         var list = page.FindControl<ListBox>("QueueList")!;
-        for (int i = 0; i < 500 && list.ItemCount == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await WaitFor(() => list.ItemCount == 1);
 
         // The batch's end reaches the window through the dispatcher, so it is still running here.
-        page.FindControl<Button>("BtnProcess")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(Find<Button>(page, "BtnProcess"));
         Assert.True(w.IsBusy);
         bool closed = false;
         w.Closed += (_, _) => closed = true;
@@ -93,11 +93,11 @@ public class ShellTests
         Assert.True(w.FindControl<Grid>("DialogLayer")!.IsVisible);
         Assert.Contains("Deseja realmente sair?", w.FindControl<TextBlock>("DlgMessage")!.Text);
 
-        w.FindControl<Button>("DlgCancel")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(Find<Button>(w, "DlgCancel"));
         Dispatcher.UIThread.RunJobs();
         Assert.False(closed);
         Assert.True(w.IsVisible);
-        for (int i = 0; i < 500 && w.IsBusy; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        await WaitFor(() => !w.IsBusy);
         w.Close();
         Assert.True(closed);
     }

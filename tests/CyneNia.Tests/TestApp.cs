@@ -1,4 +1,8 @@
+global using static CyneNia.Tests.TestApp;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.Headless;
 using CyneNia.Tests;
 
@@ -19,4 +23,15 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
+
+    /// <summary>Runs the UI's queued work until <paramref name="cond"/> holds (the headless dispatcher runs only when asked).</summary>
+    public static async Task WaitFor(Func<bool> cond, int ms = 60000)
+    {
+        for (var t0 = Environment.TickCount64; !cond(); await Task.Delay(20))
+            if (Environment.TickCount64 - t0 > ms) throw new TimeoutException(); else Dispatcher.UIThread.RunJobs();
+    }
+
+    public static T Find<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
+
+    public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
