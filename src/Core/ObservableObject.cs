@@ -16,5 +16,13 @@ public abstract class ObservableObject : INotifyPropertyChanged
         return true;
     }
 
+    /// <summary>A copy of this object's fields that none of this object's listeners hear.</summary>
+    protected object CopyWithoutListeners()
+    {
+        var copy = (ObservableObject)MemberwiseClone();
+        copy.PropertyChanged = null;
+        return copy;
+    }
+
     protected void Raise(string? name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

@@ -59,7 +59,7 @@ public sealed class ProcessOptions : ObservableObject
         return text.Length == 0 ? FormatNumber(index) : text + " " + FormatNumber(index);
     }
 
-    public ProcessOptions Clone() => (ProcessOptions)MemberwiseClone();
+    public ProcessOptions Clone() => (ProcessOptions)CopyWithoutListeners();
 }
 
 /// <summary>Configurações da tela "PDF → Imagens".</summary>
