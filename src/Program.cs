@@ -15,7 +15,7 @@ internal static class Program
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, a) => { Log.Write("Tarefa não observada", a.Exception); a.SetObserved(); };
 
         // Se o app foi aberto por um arquivo (Abrir com...), repassar ao processo já em execução.
-        var files = (args ?? Array.Empty<string>()).Where(a => !a.StartsWith("-") && (System.IO.File.Exists(a) || System.IO.Directory.Exists(a))).ToArray();
+        var files = (args ?? Array.Empty<string>()).Where(a => !a.StartsWith("-") && (System.IO.File.Exists(a) || System.IO.Directory.Exists(a))).Select(System.IO.Path.GetFullPath).ToArray();
         App.StartupFiles = files;
         var single = new SingleInstance();
         // When another instance already runs and accepts the message, this process exits with 0;
