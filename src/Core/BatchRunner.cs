@@ -318,9 +318,9 @@ public static class BatchRunner
             {
                 var ab = p.Split('-');
                 // A missing start means page 1 and a missing end means the last page. So "12-"
-                // reads as 12..pageCount and "-5" reads as 1..5.
-                from = int.TryParse(ab[0].Trim(), out var x) ? x : 1;
-                to = ab.Length > 1 && int.TryParse(ab[1].Trim(), out var y) ? y : int.MaxValue;   // open end: clipped to the last page below, so "8-" on 5 pages is empty
+                // reads as 12..pageCount and "-5" reads as 1..5; any other bound must be a number.
+                from = ab[0].Trim() == "" ? 1 : int.TryParse(ab[0].Trim(), out var x) ? x : throw new FormatException($"Intervalo de páginas inválido: \"{p}\"");
+                to = ab[1].Trim() == "" ? int.MaxValue : int.TryParse(ab[1].Trim(), out var y) ? y : throw new FormatException($"Intervalo de páginas inválido: \"{p}\"");   // open end: clipped to the last page below, so "8-" on 5 pages is empty
             }
             else if (int.TryParse(p, out var single)) from = to = single;
             else throw new FormatException($"Intervalo de páginas inválido: \"{p}\"");

@@ -115,8 +115,9 @@ namespace CyneNia.Core
 
         public void Dispose()
         {
-            // If Close throws, the stream is still released so the file handle is not held.
-            try { Close(); } catch { _fs.Dispose(); }
+            // If Close throws, the stream is still released so the file handle is not held, and the
+            // error still reaches the caller.
+            try { Close(); } catch { _fs.Dispose(); throw; }
         }
     }
 }

@@ -340,6 +340,15 @@ public sealed class CollageCanvas : Control
         RaiseChanged();
     }
 
+    // Capture lost without a release (e.g. the window lost focus) ends the drag the same way.
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        base.OnPointerCaptureLost(e);
+        if (_drag == DragKind.None) return;
+        _drag = DragKind.None;
+        RaiseChanged();
+    }
+
     /// <summary>
     /// The wheel, aimed at a single cell: zoom about the point under the pointer, clamped to the 1–6 range,
     /// and re-clamped so a zoom-out can never reveal the background.

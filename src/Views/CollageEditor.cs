@@ -160,7 +160,9 @@ public partial class CollageEditor : UserControl
         IsVisible = false;
         ColCanvas.Spec = null;
         ColCanvas.Images = new List<Bitmap>();
+        var old = _entries.ToList();
         _entries.Clear();
+        foreach (var en in old) { en.Thumb.Dispose(); en.Preview.Dispose(); }
         Closed?.Invoke(this, EventArgs.Empty);
     }
 

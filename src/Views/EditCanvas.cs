@@ -411,6 +411,14 @@ namespace CyneNia.Views
             if (_drag != DragKind.None) { _drag = DragKind.None; e.Pointer.Capture(null); RaiseChanged(); }
         }
 
+        // Capture lost without a release (e.g. a window switch) ends the pan or drag as well.
+        protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+        {
+            base.OnPointerCaptureLost(e);
+            _panning = false;
+            if (_drag != DragKind.None) { _drag = DragKind.None; RaiseChanged(); }
+        }
+
         // 滚轮/触控板捏合：以指针为锚缩放
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
         {

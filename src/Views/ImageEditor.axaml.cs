@@ -327,6 +327,7 @@ public partial class ImageEditor : UserControl
     {
         if (_base == null) return;
         var b = _base.Value;
+        int ver = _loadVer;
         var spec = await Task.Run(() =>
         {
             // Detection runs on a copy of at most 900 px per side to keep it quick; the result is
@@ -339,6 +340,8 @@ public partial class ImageEditor : UserControl
                 gray[i] = (byte)((small.Px[p + 2] * 299 + small.Px[p + 1] * 587 + small.Px[p] * 114) / 1000);
             return PixelOps.DetectPage(gray, small.W, small.H);
         });
+        // Another page was loaded or the editor closed meanwhile: this crop is not theirs.
+        if (ver != _loadVer) return;
         EdCanvas.Crop = spec;
         CropChanged();
         MainWindow.Notify(spec.IsFullImage ? "Não encontrei a borda da página — ajuste manualmente."

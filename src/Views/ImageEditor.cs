@@ -193,6 +193,7 @@ public partial class ImageEditor : UserControl
         if (ChkEnhance.IsChecked != true || ShowBefore.IsChecked == true)
         {
             EdCanvas.Image = _croppedBmp;    // antes: sem texto nítido
+            HideBusy();                      // an overtaken render no longer hides it
             UpdateInfo();
             return;
         }

@@ -246,8 +246,7 @@ namespace CyneNia.Views
             if ((sender as Control)?.Tag is PdfItem item)
             {
                 _items.Remove(item);
-                // Forget is called with the removed path; the Delete key handler below removes the
-                // item without calling it.
+                // Forget is called with the removed path, here and in the Delete key handler below.
                 PdfRasterizer.Forget(item.Path);
             }
         }
@@ -262,7 +261,7 @@ namespace CyneNia.Views
         {
             if (e.Key is Key.Delete or Key.Back)
             {
-                if (PdfList.SelectedItem is PdfItem item) { _items.Remove(item); e.Handled = true; }
+                if (PdfList.SelectedItem is PdfItem item) { _items.Remove(item); PdfRasterizer.Forget(item.Path); e.Handled = true; }
             }
         }
 

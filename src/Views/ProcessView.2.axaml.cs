@@ -164,6 +164,9 @@ public partial class ProcessView : UserControl
         // Uma lista vazia × 2000 itens: o binding recalcula o Index a cada
         // inserção (O(n²) em UI). Adiciona tudo de uma vez, depois renumera,
         // e lê as miniaturas em uma passada só.
+        // Another add may have queued the same pages while this one awaited page or frame counts.
+        var queued = new HashSet<string>(_items.Select(i => $"{i.Source.Path}|{i.Source.Kind}|{i.Source.Index}"), StringComparer.Ordinal);
+        skipped += newItems.RemoveAll(i => queued.Contains($"{i.Source.Path}|{i.Source.Kind}|{i.Source.Index}"));
         foreach (var it in newItems) { _items.Add(it); added++; }
         // Order is renumbered once after the bulk insert instead of per item; for 2000 items that
         // is 2000 writes instead of about 2 million.
@@ -184,6 +187,8 @@ public partial class ProcessView : UserControl
 
     private async void LoadThumb(QueueItem it)
     {
+        // Only the newest load of an item writes its thumbnail and clears its loading flag.
+        int ver = ++it.ThumbVersion;
         it.Loading = true; it.Error = null;
         // Orientation option and item state are captured before waiting on the gate, so a
         // thumbnail reflects the state at request time even if it queues behind others.
@@ -196,14 +201,14 @@ public partial class ProcessView : UserControl
         {
             var buf = await Task.Run(() => ImageEngine.LoadThumbnail(src, 280, orient));
             // Conversion to a Bitmap happens after the await, back on the UI thread.
-            it.Thumb = UiImage.ToBitmap(buf);
+            if (ver == it.ThumbVersion) it.Thumb = UiImage.ToBitmap(buf);
         }
         catch (Exception ex)
         {
-            it.Error = "Não foi possível ler: " + ex.Message;
+            if (ver == it.ThumbVersion) it.Error = "Não foi possível ler: " + ex.Message;
             Log.Write("Miniatura " + src.Path, ex);
         }
-        finally { it.Loading = false; _thumbGate.Release(); }
+        finally { if (ver == it.ThumbVersion) it.Loading = false; _thumbGate.Release(); }
     }
 
     private void Renumber()

@@ -20,6 +20,7 @@ public partial class ProcessView
         if (item == null)
         {
             PreviewImage.Source = null;
+            PreviewBusy.IsVisible = false;
             PreviewEmpty.IsVisible = true;
             PreviewName.Text = "";
             PreviewInfo.Text = _items.Count == 0 ? "Adicione imagens para ver a prévia." : "Selecione uma imagem da fila.";

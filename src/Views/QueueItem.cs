@@ -52,6 +52,9 @@ public sealed class QueueItem : ObservableObject
     /// <summary>Posição na fila.</summary>
     public int Order { get => _order; set => Set(ref _order, value); }
 
+    /// <summary>Counts thumbnail loads, so an older one finishing last is dropped.</summary>
+    internal int ThumbVersion;
+
     private bool _loading = true;
     public bool Loading { get => _loading; set => Set(ref _loading, value); }
 

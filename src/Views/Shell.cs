@@ -12,7 +12,7 @@ namespace CyneNia.Views
             try
             {
                 // Failures to launch are logged and swallowed, so callers get no error.
-                Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, CreateNoWindow = true });
+                Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
             }
             catch (Exception ex) { Log.Write($"Falha ao executar {file} {args}", ex); }
         }

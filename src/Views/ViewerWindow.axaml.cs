@@ -65,14 +65,19 @@ public partial class ViewerWindow : Window
         {
             // Decodificação via ImageEngine fora da UI.
             var buf = await Task.Run(() => ImageEngine.DecodeBytes(File.ReadAllBytes(path), 0));
+            // A later step moved on while this decoded: its own call shows that image.
+            if (path != _paths[_index]) return;
             _pw = buf.W; _ph = buf.H;
+            var old = Img.Source as IDisposable;
             Img.Source = UiImage.ToBitmap(buf);
+            old?.Dispose();
             var fi = new FileInfo(path);
             InfoText.Text = $"{buf.W} × {buf.H} px • {BatchRunner.FormatBytes(fi.Length)} • {fi.DirectoryName}";
             ToolTip.SetTip(InfoText, InfoText.Text);
         }
         catch (Exception ex)
         {
+            if (path != _paths[_index]) return;
             Img.Source = null;
             InfoText.Text = "Não foi possível abrir: " + ex.Message;
         }

@@ -174,6 +174,11 @@ public class CollageTests
         many.MoveRowDivider(0, many.Rows[0].Height, many.Rows[1].Height, 0.01);
         Assert.Equal(s, many.Rows[0].Height + many.Rows[1].Height, 9);
         Assert.Equal(1, many.Rows.Sum(r => r.Height), 9);
+        // The same across a strip of sixty.
+        var strip = CollageSpec.Build(CollageLayout.Horizontal, 1, Enumerable.Repeat((600, 800), 60).ToList());
+        var ws = strip.Rows[0].Widths; double t = ws[0] + ws[1];
+        strip.MoveColDivider(0, 0, ws[0], ws[1], 0.01);
+        Assert.Equal(t, ws[0] + ws[1], 9);
     }
 
     [Fact]

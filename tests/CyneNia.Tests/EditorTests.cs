@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -90,6 +91,21 @@ public class EditorTests
         Assert.True(Find<StackPanel>(ed, "PanelEnhance").IsVisible);
         w.MouseDown(Centre(), MouseButton.Left); w.MouseUp(Centre(), MouseButton.Left);
         Assert.Empty(canvas.VCuts); Assert.Empty(canvas.HCuts);
+
+        // Switching the effect off, then picking "Antes" while a preview renders (held at the editor's gate): the busy cover goes.
+        var busy = Find<Border>(ed, "Busy"); var info = Find<TextBlock>(ed, "InfoText");
+        var gate = (SemaphoreSlim)typeof(ImageEditor).GetField("Work", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Find<CheckBox>(ed, "ChkEnhance").IsChecked = false;
+        await WaitFor(() => info.Text == "Texto nítido desligado" && gate.CurrentCount == 1);
+        Assert.False(busy.IsVisible);
+        await gate.WaitAsync();
+        Find<CheckBox>(ed, "ChkEnhance").IsChecked = true;
+        await WaitFor(() => busy.IsVisible);
+        Find<RadioButton>(ed, "ShowBefore").IsChecked = true;
+        await WaitFor(() => info.Text == "Antes (sem o efeito)");
+        Assert.False(busy.IsVisible);
+        gate.Release();
+        await WaitFor(() => gate.CurrentCount == 1);
 
         // "Recortar": detect the page, apply (without the enhancement).
         Find<RadioButton>(ed, "TabCrop").IsChecked = true;

@@ -146,6 +146,40 @@ public class ProcessTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task The_viewer_steps_through_the_pictures_and_a_slow_picture_left_behind_does_not_replace_the_shown_one()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(TestApp.Root, Path.GetRandomFileName())).FullName;
+        string a = Path.Combine(dir, "a.jpg"), big = Path.Combine(dir, "grande.jpg"), c = Path.Combine(dir, "c.jpg");
+        File.WriteAllBytes(a, Jpeg(10, 10, (_, _) => Red));
+        using (var bmp = new SKBitmap(6000, 4000)) { bmp.Erase(Blue); File.WriteAllBytes(big, bmp.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray()); }
+        File.WriteAllBytes(c, Jpeg(20, 10, (_, _) => Green));
+        var v = new ViewerWindow(new List<string> { a, big, c }, 0);
+        v.Show();
+        var info = v.FindControl<TextBlock>("InfoText")!;
+        bool Shows(string size) => info.Text?.StartsWith(size) == true;
+        await WaitFor(() => Shows("10 × 10"));
+
+        // Two quick steps: the large picture is still decoding when the small one is shown.
+        var next = v.FindControl<Button>("BtnNext")!;
+        Click(next); Click(next);
+        await WaitFor(() => Shows("20 × 10"));
+        var late = Task.Run(() => ImageEngine.DecodeBytes(File.ReadAllBytes(big), 0));
+        await WaitFor(() => late.IsCompleted);
+        await Task.Delay(300); Dispatcher.UIThread.RunJobs();
+        Assert.Equal("c.jpg", v.FindControl<TextBlock>("NameText")!.Text);
+        Assert.Equal("3 / 3", v.FindControl<TextBlock>("CounterText")!.Text);
+        Assert.StartsWith("20 × 10", info.Text);
+        Assert.Equal(20, ((Avalonia.Media.Imaging.Bitmap)v.FindControl<Image>("Img")!.Source!).PixelSize.Width);
+
+        // Next from the last wraps to the first, and back from there to the last.
+        Click(next);
+        await WaitFor(() => Shows("10 × 10"));
+        Click(v.FindControl<Button>("BtnPrev")!);
+        await WaitFor(() => Shows("20 × 10"));
+        v.Close();
+    }
+
     // ---------- the rules it rests on ----------
 
     [Fact]
