@@ -9,7 +9,7 @@ public static class BatchRunner
 {
     static readonly char[] Invalid = "<>:\"/\\|?*".ToCharArray().Concat(Enumerable.Range(0, 32).Select(i => (char)i)).ToArray();
 
-    // "Libera 1 core para o resto do sistema, no máximo 4" (spec Seção 15).
+    // Libera 1 core para o resto do sistema, no máximo 4.
     static int Workers => Math.Clamp(Environment.ProcessorCount - 1, 1, 4);
 
     // ============================ IMAGENS ============================
@@ -282,7 +282,7 @@ public static class BatchRunner
         return s.Index > 0 ? $"{stem}_q{s.Index + 1}" : stem;
     }
 
-    /// <summary>Monta o nome final a partir do padrão, com todos os tokens da spec.</summary>
+    /// <summary>Monta o nome final a partir do padrão, com todos os tokens.</summary>
     public static string BuildName(string pattern, ProcessOptions o, SourceRef s, int index, DateTime now)
     {
         // An empty pattern falls back to "img_{n}". If the name is still blank after sanitizing,

@@ -37,13 +37,13 @@ public sealed class CollageSpec
         {
             double wmed = Median(sizes.Select(z => (double)z.W));
             double totH = asp.Sum();
-            // Each image scaled to the median width wmed is wmed * aspect tall, so natW is
-            // actually the total stacked height.
-            double natW = wmed * totH;
+            // Each image scaled to the median width wmed is wmed * aspect tall, so stackH is
+            // the total stacked height.
+            double stackH = wmed * totH;
             // Shrinks only, never enlarges, so the longest side including margins and gaps stays
             // within maxSide.
-            double scale = Math.Min(1.0, (maxSide - 2 * s.Margin - s.Gap * (n - 1)) / Math.Max(natW, wmed));
-            wmed *= scale; natW *= scale;
+            double scale = Math.Min(1.0, (maxSide - 2 * s.Margin - s.Gap * (n - 1)) / Math.Max(stackH, wmed));
+            wmed *= scale; stackH *= scale;
             for (int i = 0; i < n; i++)
             {
                 // Row heights are proportional to aspect so every image fills the common width
@@ -54,17 +54,17 @@ public sealed class CollageSpec
                 s.Rows.Add(row);
             }
             s.OutWidth = (int)Math.Round(wmed + 2 * s.Margin);
-            s.OutHeight = (int)Math.Round(natW + s.Gap * (n - 1) + 2 * s.Margin);
+            s.OutHeight = (int)Math.Round(stackH + s.Gap * (n - 1) + 2 * s.Margin);
         }
         else if (layout == CollageLayout.Horizontal)
         {
             double hmed = Median(sizes.Select(z => (double)z.H));
-            // Width per unit height is 1 / aspect; natH is the total strip width at the median
+            // Width per unit height is 1 / aspect; stripW is the total strip width at the median
             // height.
             double totW = asp.Sum(a => 1 / a);
-            double natH = hmed * totW;
-            double scale = Math.Min(1.0, (maxSide - 2 * s.Margin - s.Gap * (n - 1)) / Math.Max(natH, hmed));
-            hmed *= scale; natH *= scale;
+            double stripW = hmed * totW;
+            double scale = Math.Min(1.0, (maxSide - 2 * s.Margin - s.Gap * (n - 1)) / Math.Max(stripW, hmed));
+            hmed *= scale; stripW *= scale;
             var row = new CollageRow { Height = 1 };
             for (int i = 0; i < n; i++)
             {
@@ -72,7 +72,7 @@ public sealed class CollageSpec
                 row.Cells.Add(new CollageCell { Image = i });
             }
             s.Rows.Add(row);
-            s.OutWidth = (int)Math.Round(natH + s.Gap * (n - 1) + 2 * s.Margin);
+            s.OutWidth = (int)Math.Round(stripW + s.Gap * (n - 1) + 2 * s.Margin);
             s.OutHeight = (int)Math.Round(hmed + 2 * s.Margin);
         }
         else // Grid
@@ -82,12 +82,12 @@ public sealed class CollageSpec
             // Ceiling division; e.g. 5 images in 2 columns gives 3 rows, the last holding one
             // cell.
             int rcount = (n + c - 1) / c;
-            // Grid cells use the median aspect w and the median width wm, so every cell is wm wide
-            // and wm * w tall.
-            double w = Median(asp), wm = Median(sizes.Select(z => (double)z.W));
-            double scale = Math.Min(1.0, Math.Min((maxSide - 2 * s.Margin - s.Gap * (c - 1)) / (wm * c),
-                                                  (maxSide - 2 * s.Margin - s.Gap * (rcount - 1)) / (wm * w * rcount)));
-            wm *= scale;
+            // Grid cells use the median aspect amed and the median width wmed, so every cell is wmed
+            // wide and wmed * amed tall.
+            double amed = Median(asp), wmed = Median(sizes.Select(z => (double)z.W));
+            double scale = Math.Min(1.0, Math.Min((maxSide - 2 * s.Margin - s.Gap * (c - 1)) / (wmed * c),
+                                                  (maxSide - 2 * s.Margin - s.Gap * (rcount - 1)) / (wmed * amed * rcount)));
+            wmed *= scale;
             int idx = 0;
             for (int r = 0; r < rcount; r++)
             {
@@ -101,8 +101,8 @@ public sealed class CollageSpec
                 }
                 s.Rows.Add(row);
             }
-            s.OutWidth = (int)Math.Round(wm * c + s.Gap * (c - 1) + 2 * s.Margin);
-            s.OutHeight = (int)Math.Round(wm * w * rcount + s.Gap * (rcount - 1) + 2 * s.Margin);
+            s.OutWidth = (int)Math.Round(wmed * c + s.Gap * (c - 1) + 2 * s.Margin);
+            s.OutHeight = (int)Math.Round(wmed * amed * rcount + s.Gap * (rcount - 1) + 2 * s.Margin);
         }
         // A minimum of 16 px keeps the output usable even when sizes or scaling collapse.
         s.OutWidth = Math.Max(16, s.OutWidth);
@@ -182,8 +182,8 @@ public sealed class CollageSpec
     public void MoveRowDivider(int r, double origR, double origNext, double delta)
     {
         double sum = origR + origNext;
-        // Only the two neighbours share the change, and their sum is kept, so the fractions in the
-        // row still add up to the same total; each side stays at least MinFraction.
+        // Only the two neighbours share the change, and their sum is kept, so the fractions still
+        // add up to the same total; each side stays at least MinFraction.
         // Two slots already thinner than 2 × MinFraction together (many rows) split what they have.
         double min = Math.Min(MinFraction, sum / 2);
         double a = Math.Clamp(origR + delta, min, sum - min);
@@ -202,7 +202,7 @@ public sealed class CollageSpec
 
     // ====================================================================================== render
 
-    private static (byte R, byte G, byte B) ParseHex(string? hex)
+    private static (byte B, byte G, byte R) ParseHex(string? hex)
     {
         try
         {
@@ -233,18 +233,18 @@ public sealed class CollageSpec
         {
             for (int x = 0; x < w; x++)
             {
-                int pr = 0, pg = 0, pb = 0, pa = 0; int n = 0;
+                int pb = 0, pg = 0, pr = 0, pa = 0; int n = 0;
                 // The window is clipped to the image so the trailing partial block still averages
                 // correctly; n counts only real samples.
                 for (int yy = y * f; yy < Math.Min(b.H, (y + 1) * f); yy++)
                     for (int xx = x * f; xx < Math.Min(b.W, (x + 1) * f); xx++)
                     {
                         int i = (yy * b.W + xx) * 4;
-                        pr += b.Px[i]; pg += b.Px[i + 1]; pb += b.Px[i + 2]; pa += b.Px[i + 3]; n++;
+                        pb += b.Px[i]; pg += b.Px[i + 1]; pr += b.Px[i + 2]; pa += b.Px[i + 3]; n++;
                     }
                 int di = (y * w + x) * 4;
-                px[di] = (byte)(pr / n); px[di + 1] = (byte)(pg / n);
-                px[di + 2] = (byte)(pb / n); px[di + 3] = (byte)(pa / n);
+                px[di] = (byte)(pb / n); px[di + 1] = (byte)(pg / n);
+                px[di + 2] = (byte)(pr / n); px[di + 3] = (byte)(pa / n);
             }
         });
         return new Buf(px, w, h);
@@ -262,7 +262,7 @@ public sealed class CollageSpec
         var dst = new byte[W * H * 4];
         var bgc = ParseHex(Background);
         // Names follow the BGRA byte order used by dst: index 0 is blue, 1 green, 2 red.
-        byte bgb = bgc.R, bgg = bgc.G, bgr = bgc.B;
+        byte bgb = bgc.B, bgg = bgc.G, bgr = bgc.R;
         // The background is opaque; cells are later composited onto it.
         for (int i = 0; i < dst.Length; i += 4) { dst[i] = bgb; dst[i + 1] = bgg; dst[i + 2] = bgr; dst[i + 3] = 255; }
 

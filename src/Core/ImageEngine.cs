@@ -46,8 +46,8 @@ public static class ImageEngine
         var handle = GCHandle.Alloc(px, GCHandleType.Pinned);
         try
         {
-            using var surf = SKImage.FromBitmap(bmp);
-            if (surf is null || !surf.ReadPixels(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul), handle.AddrOfPinnedObject(), w * 4))
+            using var image = SKImage.FromBitmap(bmp);
+            if (image is null || !image.ReadPixels(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul), handle.AddrOfPinnedObject(), w * 4))
                 throw new InvalidDataException("Não foi possível converter a imagem.");
         }
         finally { handle.Free(); }
@@ -177,10 +177,10 @@ public static class ImageEngine
     {
         // With edits, decoding wider leaves enough pixels after a crop; e.g. width 200 decodes at
         // up to 900 px, width 400 at 1200 px.
-        int extra = s.HasEdits ? Math.Max(width * 3, 900) : width; // dá margem p/ recortar/girar antes de reduzir
+        int decodeW = s.HasEdits ? Math.Max(width * 3, 900) : width; // dá margem p/ recortar/girar antes de reduzir
         Buf buf = s.Kind == SourceKind.PdfPage
-            ? PdfRasterizer.RenderPage(s.Path, s.Index, 72, thumbWidth: extra)
-            : DecodeBytes(ReadFileBytes(s.Path), maxWidth: extra, autoOrient, frame: s.Index);
+            ? PdfRasterizer.RenderPage(s.Path, s.Index, 72, thumbWidth: decodeW)
+            : DecodeBytes(ReadFileBytes(s.Path), maxWidth: decodeW, autoOrient, frame: s.Index);
         buf = PixelTransforms.Orient(buf, 1, s.Rotation);
         if (s.HasEdits) buf = PixelTransforms.ApplyEdits(buf, s);
         return Downscale(buf, width);

@@ -34,7 +34,7 @@ namespace CyneNia.Core
             int n = s.W * s.H; var d = new byte[s.Px.Length];
             // Reversing the pixel index reverses both axes at once, which is a 180° turn; the four
             // bytes of each pixel keep their order.
-            for (int i = 0; i < n; i++) { int si = i * 4, di = ((n - 1 - i)) * 4;
+            for (int i = 0; i < n; i++) { int si = i * 4, di = (n - 1 - i) * 4;
                 d[di] = s.Px[si]; d[di + 1] = s.Px[si + 1]; d[di + 2] = s.Px[si + 2]; d[di + 3] = s.Px[si + 3]; }
             return new Buf(d, s.W, s.H);
         }
@@ -55,7 +55,7 @@ namespace CyneNia.Core
             var d = new byte[s.Px.Length]; int stride = s.W * 4;
             // Rows are contiguous, so a vertical flip is one block copy per row of W*4 bytes.
             for (int y = 0; y < s.H; y++)
-                System.Buffer.BlockCopy(s.Px, (y) * stride, d, (s.H - 1 - y) * stride, stride);
+                System.Buffer.BlockCopy(s.Px, y * stride, d, (s.H - 1 - y) * stride, stride);
             return new Buf(d, s.W, s.H);
         }
 
@@ -141,8 +141,8 @@ namespace CyneNia.Core
             // Tolerance is clamped to 1..254, so limit stays within 1..254; tolerance 20 means any
             // channel below 235 counts as ink.
             int limit = 255 - Math.Clamp(tolerance, 1, 254);
-            // A 3000 px wide page needs 6 ink pixels in a row to keep it; images under 1000 px
-            // need 2, and under 500 px need 1.
+            // A 3000 px wide page needs 6 ink pixels in a row to keep it; a 1000 px one needs 2,
+            // and anything under 1000 px needs 1.
             int minRow = Math.Max(1, W / 500), minCol = Math.Max(1, H / 500); // ~0,2% da borda
             bool Ink(int x, int y)
             {
@@ -163,7 +163,7 @@ namespace CyneNia.Core
             int left = 0; while (left < W && !ColHas(left, top, bot)) left++;
             int right = W - 1; while (right > left && !ColHas(right, top, bot)) right--;
             // On 2000×3000 the pad is 10 px, never under 2, keeping a margin around the ink.
-            int pad = Math.Max(2, Math.Min(W, H) / 200);   // folga dentro da tinta (~0,5%)
+            int pad = Math.Max(2, Math.Min(W, H) / 200);   // folga em volta da tinta (~0,5%)
             left = Math.Max(0, left - pad); top = Math.Max(0, top - pad);
             right = Math.Min(W - 1, right + pad); bot = Math.Min(H - 1, bot + pad);
             int nw = right - left + 1, nh = bot - top + 1;

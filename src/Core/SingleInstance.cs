@@ -31,7 +31,7 @@ namespace CyneNia.Core
 
         public SingleInstance()
         {
-            // The mutex name is not session-scoped, while the pipe name is.
+            // Unlike the pipe name, the mutex name does not include the user.
             _mutex = new Mutex(true, MutexName, out _owned);
         }
 
@@ -79,14 +79,14 @@ namespace CyneNia.Core
                             PipeOptions.Asynchronous);
                         await server.WaitForConnectionAsync(ct);
                         using var sr = new StreamReader(server, Encoding.UTF8);
-                        var lista = new System.Collections.Generic.List<string>();
+                        var received = new System.Collections.Generic.List<string>();
                         // Reading stops at the end mark or when the pipe closes, so either
                         // delivers the collected list.
                         for (string? l; (l = await sr.ReadLineAsync()) != null && l != EndMark;)
-                            if (l.Length > 0) lista.Add(l);
+                            if (l.Length > 0) received.Add(l);
                         // onArgs runs on a background thread; the caller must marshal to the UI
                         // itself.
-                        onArgs(lista.ToArray());
+                        onArgs(received.ToArray());
                     }
                     catch (OperationCanceledException) { break; }
                     catch (Exception ex)

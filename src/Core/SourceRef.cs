@@ -126,12 +126,12 @@ namespace CyneNia.Core
         public static int Compare(string? a, string? b)
         {
             a ??= ""; b ??= "";
-            var A = Parts.Matches(a);
-            var B = Parts.Matches(b);
-            int n = Math.Min(A.Count, B.Count);
+            var partsA = Parts.Matches(a);
+            var partsB = Parts.Matches(b);
+            int n = Math.Min(partsA.Count, partsB.Count);
             for (int i = 0; i < n; i++)
             {
-                var sa = A[i].Value; var sb = B[i].Value;
+                var sa = partsA[i].Value; var sb = partsB[i].Value;
                 int c;
                 if (char.IsDigit(sa[0]) && char.IsDigit(sb[0]))
                 {
@@ -152,7 +152,7 @@ namespace CyneNia.Core
                 if (c != 0) return c;
             }
             // When all shared parts are equal, the name with fewer parts comes first.
-            return A.Count.CompareTo(B.Count);
+            return partsA.Count.CompareTo(partsB.Count);
         }
     }
 }

@@ -59,7 +59,7 @@ public static class Updater
         OperatingSystem.IsMacOS() ? "mac" : "linux";
 
     public static string Arch => System.Runtime.InteropServices.RuntimeInformation.OSArchitecture
-        == System.Runtime.InteropServices.Architecture.Arm64 ? "x64".Replace("x64", "arm64") : "x64";
+        == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64";
 
     /// <summary>
     /// O instalador oficial desta plataforma, NUMERADO pela versão: cada versão vira um arquivo novo no portal.
