@@ -14,8 +14,8 @@ namespace CyneNia.Views
     public enum EditTool { None, Crop, Cuts, View = None }
     public enum CutKind { Vertical, Horizontal }
 
-    // 编辑画布：显示原图（等比适配），叠加裁剪多边形（白色四角定位点 + 强调色变换把手）
-    // 或切图线（强调色纵横线 + 块序号）。
+    // Edit canvas: shows the original image (fitted, aspect kept) under the crop polygon (white corner
+    // handles + accent transform handles) or the cut lines (accent vertical/horizontal lines + piece numbers).
     public sealed class EditCanvas : Control
     {
         Bitmap? _image;
@@ -24,8 +24,8 @@ namespace CyneNia.Views
             get => _image;
             set
             {
-                // 同尺寸换源（如圈选裁剪）不重置缩放/平移，避免视图跳动；
-                // 尺寸变化才视为“另一张图”复位
+                // A new source of the same size (e.g. after a crop) keeps the zoom/pan, so the view does not jump;
+                // only a change of size counts as "another image" and resets it
                 bool keepView = _image != null && value != null && _image.PixelSize == value.PixelSize;
                 _image = value;
                 if (!keepView)
@@ -49,13 +49,13 @@ namespace CyneNia.Views
         public List<double> VCuts { get; } = new();
         public List<double> HCuts { get; } = new();
         public bool RightToLeft { get; set; }
-        public CutKind ClickKind { get; set; }  // cuts 工具：左键=加纵线/横线
+        public CutKind ClickKind { get; set; }  // cuts tool: left click = add a vertical/horizontal line
         public event EventHandler? Changed;
 
-        // 缩放/平移（> 1 时可放大查看）
+        // Zoom/pan (above 1 the image is magnified)
         double _zoom = 1;
         public double Zoom => _zoom;
-        public bool SpaceHeld { get; set; }   // 按住空格时左键拖动 = 平移
+        public bool SpaceHeld { get; set; }   // left drag while Space is held = pan
         public event EventHandler? ZoomChanged;
         public const double MaxZoom = 8;
 
@@ -73,10 +73,10 @@ namespace CyneNia.Views
             // seeing.
             Layout();
             var a = anchor ?? new Point(Bounds.Width / 2, Bounds.Height / 2);
-            var p = FromScreen(a);                  // 锚点对应的归一化坐标
+            var p = FromScreen(a);                  // normalised coordinates under the anchor
             _zoom = z;
             Layout();
-            var scr = ToScreen(p);                  // 锚点在新布局下的位置
+            var scr = ToScreen(p);                  // where the anchor lands in the new layout
             // Move the pan by the distance the anchor drifted, so the image point under the anchor
             // stays put. Example: zoom 1→2 with the anchor right of centre pushes it further
             // right, and the difference pulls it back.
@@ -91,29 +91,29 @@ namespace CyneNia.Views
         public EditCanvas()
         {
             Focusable = true;
-            ClipToBounds = true;      // 放大时裁到画布区
+            ClipToBounds = true;      // clip to the canvas when zoomed in
             SizeChanged += (_, _) => InvalidateVisual();
         }
 
-        // —— 对外命令 ——
-        public void Refresh() => InvalidateVisual();   // 数据变化（点撤销/重置）后重绘
+        // —— commands for the editor ——
+        public void Refresh() => InvalidateVisual();   // redraw after the data changed (point undo/reset)
         void RaiseChanged() { InvalidateVisual(); Changed?.Invoke(this, EventArgs.Empty); }
         /// <summary>
         /// The theme's Accent brush is used when present. Otherwise the fallback is dark orange.
         /// </summary>
         IBrush Accent => this.TryFindResource("Accent", ActualThemeVariant, out var c) && c is IBrush b ? b : Brushes.DarkOrange;
 
-        // —— 坐标换算（归一化 0..1 ↔ 屏幕）——
-        Rect _r;   // 图片在控件里的屏幕矩形（等比适配）
+        // —— coordinates (normalised 0..1 ↔ screen) ——
+        Rect _r;   // the image's screen rectangle in the control (fitted, aspect kept)
         Point ToScreen(Pt p) => new(_r.X + p.X * _r.Width, _r.Y + p.Y * _r.Height);
         /// <summary>
         /// Dividing by at least 1 avoids division by zero when there is no image or _r is empty.
         /// </summary>
         Pt FromScreen(Point p) => new((p.X - _r.X) / Math.Max(1, _r.Width), (p.Y - _r.Y) / Math.Max(1, _r.Height));
-        static double D(Point a, Point b) { var d = a - b; return Math.Sqrt(d.X * d.X + d.Y * d.Y); }
+        static double Distance(Point a, Point b) { var d = a - b; return Math.Sqrt(d.X * d.X + d.Y * d.Y); }
 
-        // 平移上限：按图与画布的尺寸差（另加 22px 边距）限制
-        Vector _pan;    // 放大时的平移量
+        // Pan limit: the size difference between image and canvas (plus a 22px margin)
+        Vector _pan;    // pan offset while zoomed in
         void Layout()
         {
             if (_image == null) { _r = default; return; }
@@ -133,10 +133,10 @@ namespace CyneNia.Views
             _r = new Rect(Math.Round((Bounds.Width - w) / 2 + _pan.X), Math.Round((Bounds.Height - h) / 2 + _pan.Y), Math.Round(w), Math.Round(h));
         }
 
-        // —— 绘制 ——
+        // —— drawing ——
         public override void Render(DrawingContext dc)
         {
-            // 透明底确保整个画布可命中（空白区点击也走 OnPointerPressed）
+            // A transparent fill makes the whole canvas hit-testable (clicks on empty areas reach OnPointerPressed too)
             dc.DrawRectangle(Brushes.Transparent, null, new Rect(Bounds.Size));
             Layout();
             if (_image == null) return;
@@ -150,14 +150,14 @@ namespace CyneNia.Views
             if (Crop == null || !Crop.IsValid) return;
             var pts = Crop.Points.Select(ToScreen).ToList();
             var poly = new PolylineGeometry(pts, true);
-            // 四周压暗（挖空多边形）
+            // Dim the surroundings (the polygon is cut out)
             var hole = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(_r), poly);
             // Everything inside the image but outside the polygon is dimmed.
             dc.DrawGeometry(new SolidColorBrush(Color.FromArgb(155, 5, 8, 16)), null, hole);
-            // 描边（黑底 + 强调色）
+            // Outline (black under accent)
             dc.DrawGeometry(null, new Pen(Brushes.Black, 3.5, lineJoin: PenLineJoin.Round), poly);
             dc.DrawGeometry(null, new Pen(Accent, 2, lineJoin: PenLineJoin.Round), poly);
-            // 矩形三分网格
+            // Rule-of-thirds grid for a rectangle
             if (Crop.IsAxisRect)
             {
                 var grid = new Pen(new SolidColorBrush(Color.FromArgb(90, 255, 255, 255)), 1);
@@ -172,18 +172,18 @@ namespace CyneNia.Views
             int n = pts.Count;
             var midPen = new Pen(Accent, 1.6);
             var midFill = new SolidColorBrush(Color.FromArgb(215, 255, 255, 255));
-            for (int i = 0; i < n; i++)  // 边中点：白圆+十字，提示可拖出新点
+            for (int i = 0; i < n; i++)  // edge midpoints: white circle + cross, a new point can be dragged out
             {
                 var a = pts[i]; var b = pts[(i + 1) % n];
                 // Edges shorter than 46px on screen get no midpoint handle. HitInsert uses the
                 // same threshold, so only drawn handles can be hit.
-                if (D(a, b) < 46) continue;
+                if (Distance(a, b) < 46) continue;
                 var m = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2);
                 dc.DrawEllipse(midFill, midPen, m, 6, 6);
                 dc.DrawLine(midPen, new Point(m.X - 3, m.Y), new Point(m.X + 3, m.Y));
                 dc.DrawLine(midPen, new Point(m.X, m.Y - 3), new Point(m.X, m.Y + 3));
             }
-            for (int i = 0; i < n; i++)  // 定位点：四角白圆，多边形变换点用强调色
+            for (int i = 0; i < n; i++)  // handles: white circles at the corners, accent for the polygon's extra points
             {
                 if (Crop.IsCorner(i))
                     dc.DrawEllipse(Brushes.White, new Pen(Accent, 3), pts[i], 8, 8);
@@ -197,22 +197,22 @@ namespace CyneNia.Views
             var accent = Accent;
             var shadow = new Pen(new SolidColorBrush(Color.FromArgb(160, 0, 0, 0)), 4);
             var line = new Pen(accent, 2);
-            var det = new Pen(Brushes.White, 1, new DashStyle(new double[] { 4, 4 }, 0));  // 中线：白色虚线叠在上面
+            var dash = new Pen(Brushes.White, 1, new DashStyle(new double[] { 4, 4 }, 0));  // centre line: white dashes on top
             foreach (var v in VCuts)
             {
                 double x = _r.X + v * _r.Width;
                 var a = new Point(x, _r.Top); var b = new Point(x, _r.Bottom);
-                dc.DrawLine(shadow, a, b); dc.DrawLine(line, a, b); dc.DrawLine(det, a, b);
+                dc.DrawLine(shadow, a, b); dc.DrawLine(line, a, b); dc.DrawLine(dash, a, b);
                 Knob(dc, new Point(x, _r.Top + _r.Height / 2), accent, true);
             }
             foreach (var h in HCuts)
             {
                 double y = _r.Y + h * _r.Height;
                 var a = new Point(_r.Left, y); var b = new Point(_r.Right, y);
-                dc.DrawLine(shadow, a, b); dc.DrawLine(line, a, b); dc.DrawLine(det, a, b);
+                dc.DrawLine(shadow, a, b); dc.DrawLine(line, a, b); dc.DrawLine(dash, a, b);
                 Knob(dc, new Point(_r.Left + _r.Width / 2, y), accent, false);
             }
-            // 块序号（从 1 开始）
+            // Piece numbers (from 1)
             var pieces = PixelOps.Pieces(VCuts, HCuts, RightToLeft);
             // With no cuts there is a single piece, so no number badge is drawn.
             if (pieces.Count < 2) return;
@@ -237,21 +237,21 @@ namespace CyneNia.Views
             dc.DrawRectangle(accent, new Pen(Brushes.White, 2), r, 6, 6);
         }
 
-        // —— 命中测试 ——
+        // —— hit testing ——
         int HitPoint(Point p)
         {
             if (Crop == null) return -1;
             // Picks the nearest point within 13px. A point is hit before an edge midpoint, because
             // OnPointerPressed tries HitPoint first.
-            int best = -1; double bd = 13;
+            int best = -1; double bestDist = 13;
             for (int i = 0; i < Crop.Points.Count; i++)
             {
-                double d = D(ToScreen(Crop.Points[i]), p);
-                if (d < bd) { bd = d; best = i; }
+                double d = Distance(ToScreen(Crop.Points[i]), p);
+                if (d < bestDist) { bestDist = d; best = i; }
             }
             return best;
         }
-        // 命中边中点（边长足够、靠近当前中点 => 该处插入新点后继续拖出去）
+        // Edge midpoint hit (edge long enough, near its midpoint => a new point is inserted there and dragged)
         int HitInsert(Point p)
         {
             if (Crop == null) return -1;
@@ -261,13 +261,13 @@ namespace CyneNia.Views
                 var a = ToScreen(Crop.Points[i]); var b = ToScreen(Crop.Points[(i + 1) % n]);
                 // Same 46px threshold as DrawCrop. Insertion is only possible where a midpoint
                 // handle is drawn.
-                if (D(a, b) < 46) continue;
+                if (Distance(a, b) < 46) continue;
                 var m = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2);
-                if (D(m, p) < 11) return i;
+                if (Distance(m, p) < 11) return i;
             }
             return -1;
         }
-        // 切线优先级：先纵线后横线；纵线只在 y 范围内生效
+        // Cut priority: vertical lines first, then horizontal; vertical lines count only within the y range
         int HitCut(Point p, out bool vertical)
         {
             vertical = true;
@@ -279,7 +279,7 @@ namespace CyneNia.Views
             return -1;
         }
 
-        // —— 交互 ——
+        // —— interaction ——
         enum DragKind { None, Point, Band, VCut, HCut }
         DragKind _drag = DragKind.None;
         int _dragIndex;
@@ -291,14 +291,14 @@ namespace CyneNia.Views
             if (_image == null) return;
             var p = e.GetPosition(this);
             var pp = e.GetCurrentPoint(this).Properties;
-            // 中键 / 空格+左键 = 平移（放大时）；无工具时左键也平移
+            // Middle button / Space+left = pan (when zoomed in); with no tool the left button pans too
             if (_zoom > 1.0001 && (pp.IsMiddleButtonPressed || (pp.IsLeftButtonPressed && (SpaceHeld || _tool == EditTool.None))))
             {
                 _panning = true; _panStart = p; _panOrigin = _pan;
                 Cursor = new Cursor(StandardCursorType.SizeAll);
                 e.Pointer.Capture(this); e.Handled = true; return;
             }
-            // 右键 / macOS Control+左键：删除热点定位点或切线，在按下时直接处理
+            // Right button / macOS Control+left: delete the handle or cut line under the pointer, on press
             if (pp.IsRightButtonPressed || (OperatingSystem.IsMacOS() && e.KeyModifiers.HasFlag(KeyModifiers.Control)))
             {
                 if (_tool == EditTool.Crop)
@@ -322,7 +322,7 @@ namespace CyneNia.Views
                 else
                 {
                     int ins = HitInsert(p);
-                    if (ins >= 0)   // 边中点：插入新热点后直接拖出去变新形状
+                    if (ins >= 0)   // edge midpoint: insert a new point and drag it out into a new shape
                     {
                         // Insert after edge start i, so the new point sits between i and i+1, and
                         // drag it straight away.
@@ -366,7 +366,7 @@ namespace CyneNia.Views
             {
                 case DragKind.Point:
                     Crop.Points[_dragIndex] = Pt.Clamp(FromScreen(p)); RaiseChanged(); return;
-                case DragKind.Band:    // 矩形选区
+                case DragKind.Band:    // rectangle selection
                     var q = Pt.Clamp(FromScreen(p));
                     double w = Math.Abs(q.X - _bandStart.X), hgt = Math.Abs(q.Y - _bandStart.Y);
                     // The drag must exceed 1% of the image in both directions, so a plain click
@@ -380,11 +380,11 @@ namespace CyneNia.Views
                 case DragKind.VCut: VCuts[_dragIndex] = Math.Clamp(FromScreen(p).X, 0.01, 0.99); RaiseChanged(); return;
                 case DragKind.HCut: HCuts[_dragIndex] = Math.Clamp(FromScreen(p).Y, 0.01, 0.99); RaiseChanged(); return;
             }
-            // hover 光标
+            // hover cursor
             var cur = _zoom > 1.0001 && _tool == EditTool.None ? StandardCursorType.Hand : StandardCursorType.Arrow;
             if (_tool == EditTool.Crop)
             {
-                // 角/变换点/边中点可拖，其余处拖出矩形选区
+                // corners/extra points/edge midpoints can be dragged; elsewhere a rectangle is dragged out
                 cur = HitPoint(p) >= 0 || HitInsert(p) >= 0 ? StandardCursorType.Hand : StandardCursorType.Cross;
             }
             else if (_tool == EditTool.Cuts)
@@ -419,7 +419,7 @@ namespace CyneNia.Views
             if (_drag != DragKind.None) { _drag = DragKind.None; RaiseChanged(); }
         }
 
-        // 滚轮/触控板捏合：以指针为锚缩放
+        // Wheel/trackpad pinch: zoom anchored at the pointer
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
         {
             base.OnPointerWheelChanged(e);

@@ -123,7 +123,7 @@ public partial class ImageEditor : UserControl
     private void AutoEnableEnhance()
     {
         // Turns enhancement on automatically only when the user has not chosen a state. The
-        // _loadingUi flag marks the change as programmatic, so EnhanceUiChanged ignores it.
+        // _loadingUi flag marks the change as programmatic, so the checkbox's handler ignores it.
         if (_item == null || _enhanceTouched || ChkEnhance.IsChecked == true) return;
         _loadingUi = true;
         ChkEnhance.IsChecked = true;
@@ -205,7 +205,7 @@ public partial class ImageEditor : UserControl
         ShowBusy("Aplicando texto nítido…");
         try
         {
-            // 큰 이미지 연산은 UI 스레드 밖(Task.Run)에서 수행한다.
+            // Work on a large image runs off the UI thread (Task.Run).
             var enh = await Task.Run(async () =>
             {
                 await Work.WaitAsync();
@@ -214,7 +214,7 @@ public partial class ImageEditor : UserControl
             });
             // A newer request has superseded this one, so its bitmap must not overwrite the newer
             // preview.
-            if (ver != _enhVer) return;      // 도중에 바뀌었으면 폐기
+            if (ver != _enhVer) return;      // dropped if it changed meanwhile
             _enhancedBmp = UiImage.ToBitmap(enh);
             EdCanvas.Image = _enhancedBmp;
         }
