@@ -525,14 +525,14 @@ public partial class MainWindow : Window
         });
         try
         {
-            string helper = await Updater.DownloadAsync(info, progress, _updateCts.Token);
+            string package = await Updater.DownloadAsync(info, progress, _updateCts.Token);
             UpdStatus.Text = Updater.IsLinuxSystemInstall
                 ? "Download conferido (SHA-256). O sistema vai pedir a senha de administrador; depois o ImageStudio abre na versão " + info.Latest + "."
                 : "Download conferido (SHA-256). Instalando: o ImageStudio vai fechar e abrir de novo na versão " + info.Latest + "…";
             UpdBar.IsIndeterminate = true;
             UpdBtnLater.IsEnabled = false;   // nothing should interrupt the install
             Log.Write($"Atualização {info.Current} → {info.Latest}: iniciando o instalador");
-            Updater.LaunchInstaller(helper, info);
+            Updater.LaunchInstaller(package, info);
             await Task.Delay(1500);          // give the installer a moment to start before closing
             // Set only after the installer has started, so a launch failure keeps the normal busy
             // check on close.

@@ -19,7 +19,7 @@ public sealed class CollageCanvas : Control
 
     // drag state
     DragKind _drag;
-    int _dr, _dc;            // the divider / cell being dragged
+    int _dragRow, _dragCol;  // the divider / cell being dragged
     Point _start;
     double _orig1, _orig2;   // the two flexes a divider drag reallocates between
     double _avail;           // the pixels those two flexes measure across
@@ -68,7 +68,7 @@ public sealed class CollageCanvas : Control
     /// <summary>
     /// Negative sizes are clamped to zero so Avalonia's Rect accepts tiny or collapsed cells.
     /// </summary>
-    static Rect R(RectD r) => new(r.X, r.Y, Math.Max(0, r.W), Math.Max(0, r.H));
+    static Rect ToRect(RectD r) => new(r.X, r.Y, Math.Max(0, r.W), Math.Max(0, r.H));
 
     static Color ParseColor(string hex)
     {
@@ -110,26 +110,26 @@ public sealed class CollageCanvas : Control
                     // The image is drawn clipped to its cell, so zoomed or offset parts never
                     // spill into neighbouring cells or gaps.
                     var (f, ix, iy) = _spec.Place(cell, bmp.PixelSize.Width, bmp.PixelSize.Height, rect);
-                    using (dc.PushClip(R(rect)))
+                    using (dc.PushClip(ToRect(rect)))
                         dc.DrawImage(bmp, new Rect(bmp.Size),
                             new Rect(ix, iy, bmp.PixelSize.Width * f, bmp.PixelSize.Height * f));
                 }
 
                 // A faint cell frame (so a reset, untouched cell still reads as a cell), brightened to the accent while
-                // its own image is being dragged so the pan target is unambiguous.
-                bool panning = (_hover.r == r && _hover.c == c && _drag == DragKind.None) ||
-                               (_drag == DragKind.Pan && _dr == r && _dc == c);
-                dc.DrawRectangle(null, new Pen(panning ? accent : hairline, panning ? 2 : 1), R(rect));
+                // the pointer hovers it or its own image is being dragged, so the pan target is unambiguous.
+                bool highlight = (_hover.r == r && _hover.c == c && _drag == DragKind.None) ||
+                                 (_drag == DragKind.Pan && _dragRow == r && _dragCol == c);
+                dc.DrawRectangle(null, new Pen(highlight ? accent : hairline, highlight ? 2 : 1), ToRect(rect));
 
                 // The number badge: only once a cell has room for it, numbered in reading order across the whole grid.
                 ordinal++;
                 if (rect.W > 40 && rect.H > 40)
                 {
-                    var c2 = new Point(rect.X + 16, rect.Y + 16);
-                    dc.DrawEllipse(accent, new Pen(Brushes.White, 1.5), c2, 11, 11);
+                    var centre = new Point(rect.X + 16, rect.Y + 16);
+                    dc.DrawEllipse(accent, new Pen(Brushes.White, 1.5), centre, 11, 11);
                     var ft = new FormattedText(ordinal.ToString(), System.Globalization.CultureInfo.CurrentUICulture,
                         FlowDirection.LeftToRight, typeface, 12, Brushes.White);
-                    dc.DrawText(ft, new Point(c2.X - ft.Width / 2, c2.Y - ft.Height / 2));
+                    dc.DrawText(ft, new Point(centre.X - ft.Width / 2, centre.Y - ft.Height / 2));
                 }
             }
         }
@@ -144,7 +144,7 @@ public sealed class CollageCanvas : Control
             // A divider line sits on the midline of the gap below row r. The hit test uses this
             // same formula, so drawing and grabbing agree.
             double y = rr.Bottom + _spec.Gap * _scale / 2;
-            bool active = _drag == DragKind.RowDivider && _dr == r;
+            bool active = _drag == DragKind.RowDivider && _dragRow == r;
             dc.DrawLine(active ? new Pen(accent, 2) : idlePen, new Point(rr.X, y), new Point(rr.Right, y));
             dc.DrawRectangle(Brushes.White, accentPen, new Rect(rr.X + rr.W / 2 - 18, y - 5, 36, 10), 5, 5);
         }
@@ -153,7 +153,7 @@ public sealed class CollageCanvas : Control
             {
                 var rr = _spec.CellRect(r, c, _ox, _oy, _scale);
                 double x = rr.Right + _spec.Gap * _scale / 2;
-                bool active = _drag == DragKind.ColDivider && _dr == r && _dc == c;
+                bool active = _drag == DragKind.ColDivider && _dragRow == r && _dragCol == c;
                 dc.DrawLine(active ? new Pen(accent, 2) : idlePen, new Point(x, rr.Y), new Point(x, rr.Bottom));
                 dc.DrawRectangle(Brushes.White, accentPen, new Rect(x - 5, rr.Y + rr.H / 2 - 18, 10, 36), 5, 5);
             }
@@ -161,7 +161,7 @@ public sealed class CollageCanvas : Control
 
     // ---- hit testing ----
 
-    /// <summary>Which horizontal strip between two rows the point is over, within a couple of pixels of the gap midline.</summary>
+    /// <summary>Which horizontal strip between two rows the point is over, within the grab zone around the gap midline.</summary>
     int HitRowDivider(Point p)
     {
         for (int r = 0; r < _spec.Rows.Count - 1; r++)
@@ -218,21 +218,21 @@ public sealed class CollageCanvas : Control
         int hr = HitRowDivider(p);
         if (hr >= 0)
         {
-            _drag = DragKind.RowDivider; _dr = hr;
+            _drag = DragKind.RowDivider; _dragRow = hr;
             // These heights are snapshotted at press. Every move recomputes from them, so the
             // divider follows the pointer absolutely.
             _orig1 = _spec.Rows[hr].Height; _orig2 = _spec.Rows[hr + 1].Height;
-            var avail = _spec.Inner(_ox, _oy, _scale);
+            var inner = _spec.Inner(_ox, _oy, _scale);
             // The pixel span that row flexes share: inner height minus one gap per row boundary.
             // It is floored at 1 because it becomes a divisor in every move.
-            _avail = Math.Max(1, avail.H - _spec.Gap * _scale * (_spec.Rows.Count - 1));
+            _avail = Math.Max(1, inner.H - _spec.Gap * _scale * (_spec.Rows.Count - 1));
         }
         else
         {
             var hc = HitColDivider(p);
             if (hc.r >= 0)
             {
-                _drag = DragKind.ColDivider; _dr = hc.r; _dc = hc.c;
+                _drag = DragKind.ColDivider; _dragRow = hc.r; _dragCol = hc.c;
                 var flex = _spec.Rows[hc.r].Widths;
                 _orig1 = flex[hc.c]; _orig2 = flex[hc.c + 1];
                 var rr = _spec.RowRect(hc.r, _ox, _oy, _scale);
@@ -255,8 +255,8 @@ public sealed class CollageCanvas : Control
 
                 var rect = _spec.CellRect(hit.r, hit.c, _ox, _oy, _scale);
                 var (f, _, _) = _spec.Place(cell, bmp.PixelSize.Width, bmp.PixelSize.Height, rect);
-                _drag = DragKind.Pan; _dr = hit.r; _dc = hit.c;
-                // The press only records the pan's origin; it writes no state.
+                _drag = DragKind.Pan; _dragRow = hit.r; _dragCol = hit.c;
+                // The press only records the pan's origin; it does not change the cell.
                 _startOffX = cell.OffX; _startOffY = cell.OffY;
                 _sw = bmp.PixelSize.Width * f; _sh = bmp.PixelSize.Height * f;
             }
@@ -279,23 +279,23 @@ public sealed class CollageCanvas : Control
                 // The delta is divided by the rows' shared height with the gaps removed, so the
                 // flex moved tracks the pointer. The move is applied to the heights recorded at
                 // press, not the current ones, so repeated moves don't compound.
-                _spec.MoveRowDivider(_dr, _orig1, _orig2, (p.Y - _start.Y) / _avail);
+                _spec.MoveRowDivider(_dragRow, _orig1, _orig2, (p.Y - _start.Y) / _avail);
                 RaiseChanged();
                 return;
             case DragKind.ColDivider:
-                _spec.MoveColDivider(_dr, _dc, _orig1, _orig2, (p.X - _start.X) / _avail);
+                _spec.MoveColDivider(_dragRow, _dragCol, _orig1, _orig2, (p.X - _start.X) / _avail);
                 RaiseChanged();
                 return;
             case DragKind.Pan:
             {
-                var cell = _spec.Rows[_dr].Cells[_dc];
+                var cell = _spec.Rows[_dragRow].Cells[_dragCol];
                 // The pixel delta is divided by the drawn size captured at press, giving the
                 // offset as a fraction of image width. A 100 px drag over an 800 px-wide drawn
                 // image adds 0.125. Math.Max(1, …) keeps a degenerate size from dividing by zero.
                 cell.OffX = _startOffX + (p.X - _start.X) / Math.Max(1, _sw);
                 cell.OffY = _startOffY + (p.Y - _start.Y) / Math.Max(1, _sh);
                 var bmp = ImageOf(cell);
-                if (bmp != null) _spec.ClampCell(cell, bmp.PixelSize.Width, bmp.PixelSize.Height, _spec.CellRect(_dr, _dc, _ox, _oy, _scale));
+                if (bmp != null) _spec.ClampCell(cell, bmp.PixelSize.Width, bmp.PixelSize.Height, _spec.CellRect(_dragRow, _dragCol, _ox, _oy, _scale));
                 RaiseChanged();
                 return;
             }

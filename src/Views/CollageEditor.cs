@@ -79,7 +79,7 @@ public partial class CollageEditor : UserControl
         _autoOrient = autoOrient;
         _pdfDpi = pdfDpi;
         _dirty = false;
-        // The token is captured once per Open. Every await inside this method compares against it,
+        // The token is captured once per Open. Each image load compares against it after its await,
         // and Close increments the same counter.
         int ver = ++_loadVer;
         _entries.Clear();
@@ -210,8 +210,8 @@ public partial class CollageEditor : UserControl
     private void Rebuild()
     {
         if (_entries.Count == 0) return;
-        var entries = _entries.Select(e => (e.Width, e.Height)).ToList();
-        _spec = CollageSpec.Build(SelectedLayout, ReadInt(ColumnsBox, 1, 12, 2), entries,
+        var sizes = _entries.Select(e => (e.Width, e.Height)).ToList();
+        _spec = CollageSpec.Build(SelectedLayout, ReadInt(ColumnsBox, 1, 12, 2), sizes,
             ReadInt(GapBox, 0, 2000, 0), ReadInt(MarginBox, 0, 2000, 0),
             ChkFill.IsChecked == true, BgBox.Text, 12000);
         ColCanvas.Images = _entries.Select(x => x.Preview).ToList();
@@ -252,10 +252,10 @@ public partial class CollageEditor : UserControl
         int dGap = gap - _spec.Gap, dMargin = margin - _spec.Margin;
         // _spec exists only after Rebuild ran with at least one entry, so Rows is not empty here
         // and Max has input.
-        int cols = _spec.Rows.Count, maxPerRow = _spec.Rows.Max(r => r.Cells.Count);
+        int rows = _spec.Rows.Count, maxPerRow = _spec.Rows.Max(r => r.Cells.Count);
         // The result never drops below 64, matching the minimum enforced in ApplySizeBoxes.
         _spec.OutWidth = Math.Max(64, _spec.OutWidth + dGap * (maxPerRow - 1) + 2 * dMargin);
-        _spec.OutHeight = Math.Max(64, _spec.OutHeight + dGap * (cols - 1) + 2 * dMargin);
+        _spec.OutHeight = Math.Max(64, _spec.OutHeight + dGap * (rows - 1) + 2 * dMargin);
         _spec.Gap = gap; _spec.Margin = margin;
         UpdateSizeBoxes(); ColCanvas.Refresh(); UpdateInfo();
     }
@@ -333,8 +333,8 @@ public partial class CollageEditor : UserControl
         int i = _entries.IndexOf(e), j = i + delta;
         if (i < 0 || j < 0 || j >= _entries.Count) return;
         _entries.Move(i, j);
-        // Numbers are rewritten for every entry because a move shifts positions. Number is a plain
-        // property, so the list shows the new values only when it re-reads them.
+        // Numbers are rewritten for every entry because a move shifts positions. Number raises a
+        // change notification, so the list shows the new values at once.
         for (int k = 0; k < _entries.Count; k++) _entries[k].Number = k + 1;
         ColCanvas.Images = _entries.Select(x => x.Preview).ToList();
         if (_spec != null)
@@ -361,8 +361,8 @@ public partial class CollageEditor : UserControl
         // This commits a size typed into a box that still has focus, since LostFocus may not have
         // fired before a Ctrl+Enter or a button click.
         ApplySizeBoxes();
-        // The multiplication is done in long because two values up to 20000 can overflow int. For
-        // example, 15000 × 17000 = 255,000,000, which is over the limit.
+        // The multiplication is done in long so the check cannot overflow int even for a size grown
+        // past the boxes' 20000 cap. For example, 15000 × 17000 = 255,000,000, which is over the limit.
         if ((long)_spec.OutWidth * _spec.OutHeight > 250_000_000L)
         {
             await Dialog.Alert("Colagem grande demais", "Reduza o tamanho final (largura × altura).", DialogKind.Warning);

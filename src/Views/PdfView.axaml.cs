@@ -47,8 +47,8 @@ namespace CyneNia.Views
             foreach (var rb in new[] { Dpi96, Dpi150, Dpi200, Dpi300, Dpi600 })
                 rb.IsCheckedChanged += OnDpiPreset;
 
-            // Before _ready the constructor still runs ApplyLayout through SizeChanged, so these
-            // early toggles are ignored.
+            // Toggles raised before _ready are ignored; the first layout comes later through
+            // SizeChanged.
             SwList.IsCheckedChanged += (_, _) => { if (_ready) ApplyLayout(); };
             SwOpts.IsCheckedChanged += (_, _) => { if (_ready) ApplyLayout(); };
 
@@ -135,13 +135,13 @@ namespace CyneNia.Views
             LblCancel.IsVisible = w >= 700;
             // 14 is the gutter column between list and settings.
             var listWidth = narrow ? w : w - cols[2].Width.Value - 14;
-            var showGlyph = listWidth >= 460;
+            var showLabels = listWidth >= 460;
             foreach (var b in HeaderButtons.Children.OfType<Button>())
             {
                 // Hides the second child (the text label) of each header button when the list is
                 // narrower than 460 px, leaving only the icon.
                 if (b.Content is StackPanel sp && sp.Children.Count > 1)
-                    sp.Children[1].IsVisible = showGlyph;
+                    sp.Children[1].IsVisible = showLabels;
             }
         }
 

@@ -46,13 +46,13 @@ public partial class ProcessView
 
         // Selection changes made from code are flagged so the selection handlers do not treat them
         // as user actions.
-        _revertingSelection = true;
+        _selectingFromCode = true;
         if (!QueueList.SelectedItems!.Contains(it))
         {
             QueueList.SelectedItems.Clear();
             QueueList.SelectedItem = it;
         }
-        _revertingSelection = false;
+        _selectingFromCode = false;
 
         if (_layout != LayoutMode.Wide)
             SwPreview.IsChecked = true;
@@ -120,7 +120,7 @@ public partial class ProcessView
             Modified = modified
         };
 
-        _revertingSelection = true;
+        _selectingFromCode = true;
         try
         {
             if (replace) foreach (var s in sources) _items.Remove(s);
@@ -133,7 +133,7 @@ public partial class ProcessView
             QueueList.SelectedItem = item;
             QueueList.ScrollIntoView(item);
         }
-        finally { _revertingSelection = false; }
+        finally { _selectingFromCode = false; }
 
         LoadThumb(item);
         SchedulePreview();
@@ -154,7 +154,7 @@ public partial class ProcessView
         Editor.ExpandChanged += (_, on) => SetExpanded(on);
     }
 
-    // -- Apply changes (called by EditView) ---------------------------------
+    // -- Apply changes (called by ImageEditor) ------------------------------
 
     private QueueItem? CommitEdit(QueueItem item, EditResult r, List<QueueItem> selectedAtOpen)
     {
@@ -216,14 +216,14 @@ public partial class ProcessView
                 };
             }).ToList();
 
-            _revertingSelection = true;
+            _selectingFromCode = true;
             try
             {
                 _items.RemoveAt(idx);
                 // The pieces go where the original item was, in the order Pieces returns them.
                 for (var k = 0; k < parts.Count; k++) _items.Insert(idx + k, parts[k]);
             }
-            finally { _revertingSelection = false; }
+            finally { _selectingFromCode = false; }
         }
 
         foreach (var it in parts) { it.EditsChanged(); LoadThumb(it); }
@@ -235,11 +235,11 @@ public partial class ProcessView
         var nextItem = r.Next && next < _items.Count ? _items[next] : null;
         var select = nextItem ?? parts[0];
 
-        _revertingSelection = true;
+        _selectingFromCode = true;
         QueueList.SelectedItems!.Clear();
         QueueList.SelectedItem = select;
         QueueList.ScrollIntoView(select);
-        _revertingSelection = false;
+        _selectingFromCode = false;
 
         // Enhancement scope for the next item starts from that item alone.
         if (nextItem != null)

@@ -22,9 +22,9 @@ public partial class ProcessView : UserControl
 {
     private async void OnAddFiles(object? sender, RoutedEventArgs e)
     {
-        // Both pickers give up silently when the control is not hosted in a TopLevel; no dialog is
+        // Both pickers give up silently when the control is not hosted in a Window; no dialog is
         // shown and nothing is added.
-        var provider = (Owner as TopLevel)?.StorageProvider;
+        var provider = Owner?.StorageProvider;
         if (provider is null) return;
         var picked = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -49,7 +49,7 @@ public partial class ProcessView : UserControl
 
     private async void OnAddFolder(object? sender, RoutedEventArgs e)
     {
-        var provider = (Owner as TopLevel)?.StorageProvider;
+        var provider = Owner?.StorageProvider;
         if (provider is null) return;
         var picked = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
@@ -226,7 +226,7 @@ public partial class ProcessView : UserControl
         var sel = Selected();
         // The flag keeps OnSelectionChanged from treating the Clear/Add below as a user switch of
         // the editor item.
-        _revertingSelection = true;
+        _selectingFromCode = true;
         try
         {
             // Each target item is moved into slot i in turn; earlier slots are already final, so
@@ -241,7 +241,7 @@ public partial class ProcessView : UserControl
             QueueList.SelectedItems.Clear();
             foreach (var s in sel) QueueList.SelectedItems.Add(s);
         }
-        finally { _revertingSelection = false; }
+        finally { _selectingFromCode = false; }
         SchedulePreview();
     }
 
@@ -533,7 +533,7 @@ public partial class ProcessView : UserControl
     {
         // Trocar a seleção com o editor aberto troca o item aberto
         // também – mas confirmando antes que há alterações a descartar.
-        if (Editor.IsOpen && !_revertingSelection)
+        if (Editor.IsOpen && !_selectingFromCode)
         {
             // Only a real change of item triggers the switch; reselecting the open item does
             // nothing.
@@ -541,7 +541,7 @@ public partial class ProcessView : UserControl
             if (sel is not null && !ReferenceEquals(sel, Editor.Item))
                 _ = SwitchEditorItemAsync(sel);
         }
-        // Com a miniatura expandida, o canto segue o item clicado.
+        // Com a prévia expandida, o contador de posição segue o item selecionado.
         if (_expanded) UpdateExpandedPos();
         SchedulePreview();
     }
@@ -557,10 +557,10 @@ public partial class ProcessView : UserControl
         {
             // The flag stops the restore from re-entering the switch logic; the editor item keeps
             // its selection.
-            _revertingSelection = true;
+            _selectingFromCode = true;
             QueueList.SelectedItems.Clear();
             QueueList.SelectedItem = Editor.Item;
-            _revertingSelection = false;
+            _selectingFromCode = false;
         }
     }
 

@@ -14,7 +14,7 @@ using Avalonia.Threading;
 
 namespace CyneNia.Views;
 
-/// <summary>Tela "Processar": grade par/ímpar + ações por item (rotacionar 90°, remover) + gerar.</summary>
+/// <summary>Tela "Processar": grade de miniaturas + ações por item (rotacionar 90°, remover) + gerar.</summary>
 public partial class ProcessView : UserControl
 {
     private async void OnRemoveItem(object? sender, RoutedEventArgs e)

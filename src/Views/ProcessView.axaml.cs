@@ -25,7 +25,7 @@ public partial class ProcessView : UserControl
     private Buf? _cacheBitmap;
     private LayoutMode _layout;
     private bool _expanded;
-    private bool _revertingSelection;
+    private bool _selectingFromCode;
     private bool _syncExpand;
     private bool _maximizedByExpand;
 

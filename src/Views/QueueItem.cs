@@ -3,7 +3,7 @@ using CyneNia.Core;
 
 namespace CyneNia.Views;
 
-/// <summary>Uma imagem da fila na aba Recortar (#17). A <see cref="Source"/> guarda o recorte e a
+/// <summary>Uma imagem da fila na aba Processar imagens. A <see cref="Source"/> guarda o recorte e a
 /// edição; o estado visual (miniatura, carregando, erro, badge) vive aqui.</summary>
 public sealed class QueueItem : ObservableObject
 {
@@ -30,7 +30,7 @@ public sealed class QueueItem : ObservableObject
         get
         {
             // Returns null when nothing is edited, so the view can hide the summary; parts is
-            // never empty here only if HasEdits implies a step or an enhance.
+            // never empty here, because HasEdits means at least one step or an enhance.
             if (Source == null || !Source.HasEdits) return null;
             var parts = new List<string>();
             if (Source.Steps.Count > 0) parts.Add(Source.Steps.Count == 1 ? "recortada" : $"{Source.Steps.Count} recortes");
@@ -70,7 +70,7 @@ public sealed class QueueItem : ObservableObject
     private double _tile = 140;
     public double TileSize { get => _tile; set => Set(ref _tile, value); }
 
-    /// <summary>Gira a imagem de origem em passos de 90° (#3).</summary>
+    /// <summary>Gira a imagem de origem em passos de 90°.</summary>
     public void Rotate(int delta)
     {
         // Double modulo keeps the turn count within 0..3 even for negative deltas: -90 gives -1,
@@ -86,7 +86,7 @@ public sealed class QueueItem : ObservableObject
     public SourceRef Snapshot() => Source.Clone();
 }
 
-/// <summary>Um PDF da aba PDF (#21): quantas páginas tem e em que estado está.</summary>
+/// <summary>Um PDF da aba PDF: quantas páginas tem e em que estado está.</summary>
 public sealed class PdfItem : ObservableObject
 {
     public string Path { get; init; }
