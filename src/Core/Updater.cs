@@ -248,7 +248,7 @@ public static class Updater
         return false;
     }
 
-    private static string Q(string arg) => "'" + arg.Replace("'", "'\\''") + "'";
+    private static string Quote(string arg) => "'" + arg.Replace("'", "'\\''") + "'";
 
     /// <summary>
     /// Dispara a instalação do pacote baixado depois que o programa atual fechar (WaitForExit no Windows;
@@ -283,7 +283,7 @@ public static class Updater
         // instalar.sh e o log ficam na mesma pasta do pacote baixado.
         string script = Path.Combine(dir, "instalar.sh");
         string log = Path.Combine(dir, "instalacao.log");
-        string ivars = $"IMAGESTUDIO_PACOTE={Q(packagePath)} IMAGESTUDIO_VERSAO={Q(info.Latest)}";
+        string ivars = $"IMAGESTUDIO_PACOTE={Quote(packagePath)} IMAGESTUDIO_VERSAO={Quote(info.Latest)}";
 
         string installCmd;
         if (IsLinuxSystemInstall)
@@ -291,12 +291,12 @@ public static class Updater
             // Instalação para todos os usuários vive no /opt (é propriedade do root): o instalador precisa de
             // senha de admin — o pkexec abre a janela de senha gráfica.
             // nohup: o programa novo sobrevive ao fim do script.
-            installCmd = $"pkexec env {ivars} /bin/bash {Q(script)} --sistema --forcar --nao-abrir >> {Q(log)} 2>&1; " +
-                         $"nohup {Q(Path.Combine(AppDir, "CyneNia"))} >/dev/null 2>&1 &";
+            installCmd = $"pkexec env {ivars} /bin/bash {Quote(script)} --sistema --forcar --nao-abrir >> {Quote(log)} 2>&1; " +
+                         $"nohup {Quote(Path.Combine(AppDir, "CyneNia"))} >/dev/null 2>&1 &";
         }
         else
         {
-            installCmd = $"env {ivars} /bin/bash {Q(script)} --forcar >> {Q(log)} 2>&1";
+            installCmd = $"env {ivars} /bin/bash {Quote(script)} --forcar >> {Quote(log)} 2>&1";
         }
 
         string helper = Path.Combine(dir, "atualizar.sh");

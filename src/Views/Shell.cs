@@ -20,14 +20,14 @@ namespace CyneNia.Views
         /// Wraps the path in double quotes, escaping embedded quotes, so spaces survive argument
         /// parsing.
         /// </summary>
-        static string Q(string p) => "\"" + p.Replace("\"", "\\\"") + "\"";
+        static string Quote(string p) => "\"" + p.Replace("\"", "\\\"") + "\"";
 
         public static void Open(string path)
         {
             // Does nothing for empty or nonexistent paths.
             if (string.IsNullOrEmpty(path) || (!File.Exists(path) && !Directory.Exists(path))) return;
-            if (OperatingSystem.IsMacOS()) Run("open", Q(path));
-            else Run("xdg-open", Q(path));
+            if (OperatingSystem.IsMacOS()) Run("open", Quote(path));
+            else Run("xdg-open", Quote(path));
         }
 
         public static void ShowInFolder(string path)
@@ -35,7 +35,7 @@ namespace CyneNia.Views
             if (string.IsNullOrEmpty(path)) return;
             // Only macOS can reveal a file itself; elsewhere the containing folder is opened
             // instead.
-            if (OperatingSystem.IsMacOS() && File.Exists(path)) Run("open", "-R " + Q(path));
+            if (OperatingSystem.IsMacOS() && File.Exists(path)) Run("open", "-R " + Quote(path));
             else Open(File.Exists(path) ? Path.GetDirectoryName(path)! : path);
         }
     }
